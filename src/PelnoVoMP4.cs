@@ -649,7 +649,7 @@ namespace PelnoVo
                 StillRequest(a_filename);
                 while (mp4api_image_IsStillValid (m_encoderHandle) == 0) // busy wait until the task is finished
                     System.Threading.Thread.Sleep(40);
-                q_fileName          = m_stillTemplate;
+                q_fileName          = a_filename;
                 m_errMessage        = "OK";
                 m_errCode           = 0;
                 return StillSave(q_fileName);

@@ -264,8 +264,10 @@ namespace PelnoVo {
       return false;
     }
     public bool GetPosition(ref int a_x, ref int a_y) {
-      vtxtsdk_status_t status = new vtxtsdk_status_t();
-      vtxt_get_status(m_hSdk, ref status);
+      vtxtsdk_overlayStatus_t os = new vtxtsdk_overlayStatus_t();
+      vtxt_get_overlayStatus(m_hSdk, 1, ref os);
+      a_x = os.cursorX;
+      a_y = os.cursorY;
       return true;
     }
     /// <summary>
