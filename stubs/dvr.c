@@ -2,8 +2,8 @@
  * which can't be had here. A small UDP server on 127.0.0.1 that answers the
  * text commands PelnoVoDVR sends, the way the code reads each reply, and does
  * the DVR's plain work in the folders it is told: it creates the record, clip
- * and black-box files and writes each still as a blank BMP frame. Each
- * command received is printed on a line of its own.
+ * and black-box files and writes each still as a blank BMP frame. Once it
+ * listens it says so, then prints each command received on a line of its own.
  *
  *   dvr-standin PORT [MEDIATYPE]     MEDIATYPE: mpg (default), avi, asf, mp4, ts
  */
@@ -199,6 +199,7 @@ int main(int argc, char **argv)
         perror("dvr-standin");
         return 1;
     }
+    printf("dvr-standin listening on 127.0.0.1:%s\n", argv[1]);
     for (;;) {
         from_len = sizeof(from);
         n = recvfrom(s, cmd, sizeof(cmd) - 1, 0, (struct sockaddr *)&from, &from_len);
