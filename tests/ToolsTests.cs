@@ -1,0 +1,211 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using Microsoft.Win32;
+using PelnoVo;
+using Xunit;
+
+namespace PelnoVo.Tests
+{
+    public class ZenmerexToolsTests : IDisposable
+    {
+        readonly string m_dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "tools-" + Guid.NewGuid().ToString("N"))).FullName;
+
+        public void Dispose()
+        {
+            Directory.Delete(m_dir, true);
+        }
+
+        [Fact]
+        public void ParseTemplateTakesNamesFromTheBag()
+        {
+            zenmerexPropertyBag bag = new zenmerexPropertyBag();
+            bag.add("Diver", "Smith");
+            bag.add("site", "A1");
+            Assert.Equal("Smith at A1, costs $5, C:\\rec\\A1\\", zenmerexTools.parseTemplate("${diver} at ${SITE}${unknown}, costs $5, C:\\rec\\${site}\\", bag));
+        }
+
+        [Fact]
+        public void TimecodesConvertBothWays()
+        {
+            Assert.Equal("01:02:05:12", zenmerexTools.tc2string(3725.5));
+            Assert.Equal(3725.48, zenmerexTools.string2tc("01:02:05:12"), 6);
+            Assert.Equal(0, zenmerexTools.string2tc("12:30"));
+        }
+
+        [Fact]
+        public void DatesConvertBothWays()
+        {
+            Assert.Equal("05/03/2024 14:07:09.123", zenmerexTools.date2str(new DateTime(2024, 3, 5, 14, 7, 9, 123).ToFileTime()));
+            Assert.Equal(new DateTime(2024, 3, 5, 14, 7, 9).ToFileTime(), zenmerexTools.str2date("2024-03-05 14:07:09"));
+        }
+
+        [Fact]
+        public void PathPartsOnBothSeparators()
+        {
+            Assert.Equal("f0001.mpg", zenmerexTools.basename("C:\\rec\\f0001.mpg"));
+            Assert.Equal("f.mpg", zenmerexTools.basename("/data/rec/f.mpg"));
+            Assert.Equal("f.mpg", zenmerexTools.basename("C:\\data/rec\\day/f.mpg"));
+            Assert.Equal("f.mpg", zenmerexTools.basename("f.mpg"));
+            Assert.Equal("", zenmerexTools.basename(null));
+            Assert.Equal("rec/f.mpg", zenmerexTools.basenameWithLastPath("/data/rec/f.mpg"));
+            Assert.Equal("rec\\f.mpg", zenmerexTools.basenameWithLastPath("C:\\rec\\f.mpg"));
+            Assert.Equal("f.mpg", zenmerexTools.basenameWithLastPath("rec/f.mpg"));
+            Assert.Equal("/data/rec", zenmerexTools.dirname("/data/rec/f.mpg"));
+            Assert.Equal("", zenmerexTools.dirname(""));
+        }
+
+        [Fact]
+        public void FileNamesMapBetweenLocalAndRemoteBases()
+        {
+            Assert.Equal("D:\\dvr/day/f.mpg", zenmerexTools.local2remoteFileName("/srv/video", "D:\\dvr", "/srv/video/day/f.mpg"));
+            Assert.Equal("/other/f.mpg", zenmerexTools.local2remoteFileName("/srv/video", "D:\\dvr", "/other/f.mpg"));
+            Assert.Equal("/srv/video/day/f.mpg", zenmerexTools.local2remoteFileName("/srv/video", "", "/srv/video/day/f.mpg"));
+            Assert.Equal("/srv/video\\day\\f.mpg", zenmerexTools.remote2localFileName("/srv/video", "D:\\dvr", "D:\\dvr\\day\\f.mpg"));
+            Assert.Equal("E:\\f.mpg", zenmerexTools.remote2localFileName("/srv/video", "D:\\dvr", "E:\\f.mpg"));
+        }
+
+        [Fact]
+        public void RepliesSplitIntoArgumentsAndAttributes()
+        {
+            string reply = "CINSP: timecode=12.5 filename=C:\\rec\\f0001.mpg";
+            Assert.Equal("CINSP:", zenmerexTools.f_getarg1(reply));
+            Assert.Equal("CINSP:", zenmerexTools.f_getarg1(ref reply));
+            Assert.Equal("timecode=12.5", zenmerexTools.f_getarg1(ref reply));
+            Assert.Equal("filename=C:\\rec\\f0001.mpg", reply);
+
+            string attribute = "", value = "";
+            Assert.Equal("", zenmerexTools.f_pop_atrval("timecode=12.5", ref attribute, ref value));
+            Assert.Equal(new[] { "timecode", "12.5" }, new[] { attribute, value });
+            Assert.Equal("prefix=x", zenmerexTools.f_pop_atrval("path=\"C:\\my rec\"  prefix=x", ref attribute, ref value));
+            Assert.Equal(new[] { "path", "C:\\my rec" }, new[] { attribute, value });
+            Assert.Equal("", zenmerexTools.f_pop_atrval("name='a b'", ref attribute, ref value));
+            Assert.Equal("a b", value);
+            Assert.Equal("rest of it", zenmerexTools.f_pop_atrval("plain rest of it", ref attribute, ref value));
+            Assert.Equal(new[] { "", "plain" }, new[] { attribute, value });
+
+            string quoted = "a=\"x y\" b";
+            Assert.Equal("a=\"x y\"", zenmerexTools.f_getarg1(ref quoted));
+            Assert.Equal("b", quoted);
+        }
+
+        [Fact]
+        public void LoadListFromDirectoryListsTheMatchingFiles()
+        {
+            File.WriteAllText(Path.Combine(m_dir, "one.ovl"), "");
+            File.WriteAllText(Path.Combine(m_dir, "two.txt"), "");
+            ListBox box = new ListBox();
+            Assert.True(zenmerexTools.LoadListFromDirectory(m_dir, "*.ovl", box));
+            Assert.Equal(new object[] { "one.ovl" }, box.Items.Cast<object>());
+            Assert.False(zenmerexTools.LoadListFromDirectory(Path.Combine(m_dir, "missing"), "*", box));
+        }
+
+        [Fact]
+        public void DirectoryCopyTakesSubfoldersOnlyWhenAsked()
+        {
+            string source = Directory.CreateDirectory(Path.Combine(m_dir, "source", "sub")).Parent.FullName;
+            File.WriteAllText(Path.Combine(source, "top.txt"), "top");
+            File.WriteAllText(Path.Combine(source, "sub", "deep.txt"), "deep");
+
+            Assert.True(zenmerexTools.DirectoryCopy(source, Path.Combine(m_dir, "flat"), false));
+            Assert.True(File.Exists(Path.Combine(m_dir, "flat", "top.txt")));
+            Assert.False(Directory.Exists(Path.Combine(m_dir, "flat", "sub")));
+
+            Assert.True(zenmerexTools.DirectoryCopy(source, Path.Combine(m_dir, "tree"), true));
+            Assert.Equal("deep", File.ReadAllText(Path.Combine(m_dir, "tree", "sub", "deep.txt")));
+            Assert.False(zenmerexTools.DirectoryCopy(Path.Combine(m_dir, "missing"), Path.Combine(m_dir, "none"), true));
+        }
+    }
+
+    public class ZenmerexPropertyBagTests
+    {
+        [Fact]
+        public void AddReplacesAndRefusesPastItsSize()
+        {
+            zenmerexPropertyBag bag = new zenmerexPropertyBag(2);
+            Assert.True(bag.add("depth", "10"));
+            Assert.True(bag.add("depth", "12"));
+            Assert.True(bag.add("live", "true"));
+            Assert.False(bag.add("third", "x"));
+            Assert.Equal(2, bag.size);
+            Assert.Equal(12, bag.query("DEPTH", 0));
+
+            Assert.True(bag.remove("depth"));
+            Assert.Equal(1, bag.size);
+            Assert.Equal(-1, bag.query("depth", -1));
+            Assert.True(bag.query("Live", false));
+        }
+
+        [Fact]
+        public void QueryAndUpdateIgnoreCase()
+        {
+            zenmerexPropertyBag bag = new zenmerexPropertyBag();
+            bag.add("Site", "A1");
+            Assert.Equal("A1", bag.query("site", "none"));
+            Assert.Equal("none", bag.query("diver", "none"));
+            Assert.False(bag.query("missing", false));
+            Assert.True(bag.update("SITE", "B2"));
+            Assert.Equal("B2", bag.query("Site", ""));
+            Assert.True(bag.update("site", 7));
+            Assert.Equal(7, bag.query("site", 0));
+            Assert.True(bag.update("site", true));
+            Assert.True(bag.query("site", false));
+            Assert.False(bag.update("missing", "x"));
+        }
+    }
+
+    public class ZenmerexRegistryTests : IDisposable
+    {
+        const string c_key = "Software\\PelnoVoTests";
+
+        public void Dispose()
+        {
+            Registry.CurrentUser.DeleteSubKeyTree(c_key, false);
+        }
+
+        [Fact]
+        public void ValuesSetAreReadBack()
+        {
+            Assert.True(ZENMEREXRegistry.setString("HKCU", c_key, "operator", "Smith"));
+            Assert.Equal("Smith", ZENMEREXRegistry.getString(ZENMEREXRegistry.ZENMEREX_REGKEY.HKCU, c_key, "operator"));
+            Assert.True(ZENMEREXRegistry.setBool("HKCU", c_key, "live", true));
+            Assert.True(ZENMEREXRegistry.getBool("HKCU", c_key, "live", false));
+            Assert.True(ZENMEREXRegistry.setLong("HKCU", c_key, "depth", 42));
+            Assert.Equal(42, ZENMEREXRegistry.getLong("HKCU", c_key, "depth", 0));
+            Assert.Equal(42UL, ZENMEREXRegistry.getDWORD(ZENMEREXRegistry.ZENMEREX_REGKEY.HKCU, c_key, "depth"));
+        }
+
+        [Fact]
+        public void MissingValuesGiveTheDefault()
+        {
+            Assert.Equal("none", ZENMEREXRegistry.getString("HKCU", c_key + "\\Missing", "operator", "none"));
+            ZENMEREXRegistry.setString(ZENMEREXRegistry.ZENMEREX_REGKEY.HKCU, c_key, "other", "x");
+            Assert.Equal(7UL, ZENMEREXRegistry.getDWORD("HKCU", c_key, "depth", 7));
+            Assert.Equal("", ZENMEREXRegistry.getString("HKCU", c_key, "operator"));
+        }
+    }
+
+    public class PanelWithKeyPressTests
+    {
+        [Fact]
+        public void CommandKeysReachKeyPressEvent()
+        {
+            PanelWithKeyPress panel = new PanelWithKeyPress();
+            string pressed = null;
+            panel.KeyPressEvent = key => pressed = key;
+            Message message = Message.Create(panel.Handle, 0x0100, (IntPtr)Keys.F5, IntPtr.Zero); // WM_KEYDOWN
+            panel.PreProcessMessage(ref message);
+            Assert.Equal("F5", pressed);
+        }
+    }
+
+    public class PelnoVoLanProbeTests
+    {
+        [Fact]
+        public void LoopbackAnswersThePing()
+        {
+            Assert.True(PelnoVoLanProbe.ping("127.0.0.1"));
+        }
+    }
+}
