@@ -235,7 +235,7 @@ namespace PelnoVo.Tests
         }
 
         [Fact]
-        public void TicsShowAQueuedEventThenClearIt()
+        public void TicsWriteTheLabelAndTimeAndShowAQueuedEventThenClearIt()
         {
             overlay display = new overlay();
             display.overlayDevice = "COM6:";
@@ -244,6 +244,9 @@ namespace PelnoVo.Tests
             display.eventEnable = true;
             display.eventY = 3;
             display.datetimeEnable = true;
+            display.labelEnable = true;
+            display.labelText = "DIVE 7";
+            display.labelY = 1;
             display.autoclearEnable = true;
             display.autoclearTimeOut = 2;
             display.overlayEnable = true;
@@ -253,6 +256,9 @@ namespace PelnoVo.Tests
             Assert.True(Screen.PumpUntil(() => Screen.Of(6)[3].StartsWith("ALARM", StringComparison.Ordinal), 5));
             Assert.Equal("ALARM", display.eventText);
             Assert.StartsWith(DateTime.Now.ToString("dd/MM/yyyy"), Screen.Of(6)[0]);
+            Assert.StartsWith("DIVE 7 ", Screen.Of(6)[1]);
+            display.refresh("LABEL", "DIVE 8");
+            Assert.True(Screen.PumpUntil(() => Screen.Of(6)[1].StartsWith("DIVE 8 ", StringComparison.Ordinal), 2));
             Assert.True(Screen.PumpUntil(() => Screen.Of(6)[3].Trim() == "", 5));
             Assert.Equal("", display.eventText);
             display.overlayEnable = false;
