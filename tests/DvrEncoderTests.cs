@@ -11,9 +11,8 @@ using Xunit;
 namespace PelnoVo.Tests
 {
     // The DVR encoder through PelnoVoManager, with UDP signalling, on the DVR stand-in.
-    public class DvrEncoderTests : IDisposable
+    public class DvrEncoderTests : WithTempDirectory
     {
-        readonly string m_dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "dvr-" + Guid.NewGuid().ToString("N"))).FullName;
         readonly INETmcEncoder m_encoder = PelnoVoManager.CreateDVR(0, 0x401, 0, 5000);
         DvrStandIn m_dvr;
 
@@ -30,11 +29,11 @@ namespace PelnoVo.Tests
             Assert.True(m_encoder.Open(), m_encoder.getErrorMessage());
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
             m_encoder.Close();
             if (m_dvr != null) m_dvr.Dispose();
-            Directory.Delete(m_dir, true);
+            base.Dispose();
         }
 
         [Fact]

@@ -8,9 +8,8 @@ using Xunit;
 namespace PelnoVo.Tests
 {
     // The MP4 encoder through PelnoVoManager, on the mp4sdk stand-in.
-    public class Mp4EncoderTests : IDisposable
+    public class Mp4EncoderTests : WithTempDirectory
     {
-        readonly string m_dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "mp4-" + Guid.NewGuid().ToString("N"))).FullName;
         readonly INETmcEncoder m_encoder = PelnoVoManager.CreateMP4(0, 0x401, 0x402, 0x403);
 
         public Mp4EncoderTests()
@@ -18,10 +17,10 @@ namespace PelnoVo.Tests
             m_encoder.SetProperty("encoderIP", "127.0.0.1");
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
             m_encoder.Close();
-            Directory.Delete(m_dir, true);
+            base.Dispose();
         }
 
         [Fact]

@@ -28,6 +28,16 @@ namespace PelnoVo.Tests
             }
             return true;
         }
+
+        // an overlay on the stand-in device COM<port>, not yet enabled
+        public static overlay OnDevice(int a_port, int a_width, int a_height)
+        {
+            overlay display = new overlay();
+            display.overlayDevice = "COM" + a_port + ":";
+            display.overlayWidth = a_width;
+            display.overlayHeight = a_height;
+            return display;
+        }
     }
 
     public class PelnoVoVTXTTests
@@ -78,14 +88,8 @@ namespace PelnoVo.Tests
         }
     }
 
-    public class OverlayConfigurationTests : IDisposable
+    public class OverlayConfigurationTests : WithTempDirectory
     {
-        readonly string m_dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "ovl-" + Guid.NewGuid().ToString("N"))).FullName;
-
-        public void Dispose()
-        {
-            Directory.Delete(m_dir, true);
-        }
 
         [Fact]
         public void SaveThenLoadKeepsEveryValue()
@@ -167,13 +171,10 @@ namespace PelnoVo.Tests
 
     public class OverlayDisplayTests
     {
-        // an overlay on the stand-in device COM<port>, of 30 x 8
+        // an overlay on the stand-in device COM<port>, of 30 x 8, showing events and comments
         static overlay Enabled(int a_port)
         {
-            overlay display = new overlay();
-            display.overlayDevice = "COM" + a_port + ":";
-            display.overlayWidth = 30;
-            display.overlayHeight = 8;
+            overlay display = Screen.OnDevice(a_port, 30, 8);
             display.eventEnable = true;
             display.commentEnable = true;
             display.overlayEnable = true;
@@ -237,10 +238,7 @@ namespace PelnoVo.Tests
         [Fact]
         public void TicsWriteTheLabelAndTimeAndShowAQueuedEventThenClearIt()
         {
-            overlay display = new overlay();
-            display.overlayDevice = "COM6:";
-            display.overlayWidth = 30;
-            display.overlayHeight = 8;
+            overlay display = Screen.OnDevice(6, 30, 8);
             display.eventEnable = true;
             display.eventY = 3;
             display.datetimeEnable = true;
@@ -265,14 +263,8 @@ namespace PelnoVo.Tests
         }
     }
 
-    public class OverlayTemplateTests : IDisposable
+    public class OverlayTemplateTests : WithTempDirectory
     {
-        readonly string m_dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "ovt-" + Guid.NewGuid().ToString("N"))).FullName;
-
-        public void Dispose()
-        {
-            Directory.Delete(m_dir, true);
-        }
 
         string Template()
         {
@@ -284,10 +276,7 @@ namespace PelnoVo.Tests
         [Fact]
         public void LoadOverlayTextWritesTheTemplateToTheDevice()
         {
-            overlay display = new overlay();
-            display.overlayDevice = "COM7:";
-            display.overlayWidth = 12;
-            display.overlayHeight = 4;
+            overlay display = Screen.OnDevice(7, 12, 4);
             display.overlayEnable = true;
             display.writeLine(0, 1, "old text");
 

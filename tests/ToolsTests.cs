@@ -8,14 +8,8 @@ using Xunit;
 
 namespace PelnoVo.Tests
 {
-    public class ZenmerexToolsTests : IDisposable
+    public class ZenmerexToolsTests : WithTempDirectory
     {
-        readonly string m_dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "tools-" + Guid.NewGuid().ToString("N"))).FullName;
-
-        public void Dispose()
-        {
-            Directory.Delete(m_dir, true);
-        }
 
         [Fact]
         public void ParseTemplateTakesNamesFromTheBag()
