@@ -52,12 +52,10 @@ namespace PelnoVo
 		/// <summary>
 		/// Stops the tic and closes the window.
 		/// </summary>
-		///	<param name="a_notify">If true, the callback is told of the abort (lParam 1).</param>
-		public void Shutdown (bool a_notify)
+		///	<param name="a_abort">The overlay passes false; the window closes alike either way.</param>
+		public void Shutdown (bool a_abort)
 		{
 			iw_tic.Stop ();
-			if (a_notify && ix_callback != null)
-			ix_callback (this, 1, 0);
 			Close ();
 		}
 
