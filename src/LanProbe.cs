@@ -309,7 +309,7 @@ namespace PelnoVo
             { 
                 m_bbLastQueryTime = DateTime.Now.ToFileTime() / c_FileTimeMultipler;
                 m_bbTimecode = value;
-                m_bbStartTime = (int)((DateTime.Now.ToFileTimeUtc() - c_UnixTimeOffset) / c_FileTimeMultipler) + (int)m_bbTimecode;
+                m_bbStartTime = (int)((DateTime.Now.ToFileTimeUtc() - c_UnixTimeOffset) / c_FileTimeMultipler) - (int)m_bbTimecode;
             }
         }
 

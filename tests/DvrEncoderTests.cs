@@ -139,6 +139,8 @@ namespace PelnoVo.Tests
             Assert.True(File.Exists(file));
             Assert.True(m_encoder.isBlackBoxRecording());
             Assert.InRange(m_encoder.blackboxTimecode, 0, 5);
+            m_encoder.blackboxTimecode = 30;
+            Assert.InRange(m_encoder.blackboxTimecode, 30, 32);
             Assert.True(m_encoder.BlackBoxStop());
             Assert.False(m_encoder.isBlackBoxRecording());
             Assert.True(m_encoder.BlackBoxClose());

@@ -76,7 +76,8 @@ namespace PelnoVo.Tests
             device.WriteLine(0, 1, "XXXXXXXXXXXX", false);
             device.WriteLine(3, 1, "abc", true);
             device.WriteCharacter(11, 2, 'Z', false);
-            Assert.Equal(new[] { "  hello     ", "   abc      ", "           Z" }, Screen.Of(3));
+            device.WriteLine(0, 2, "HELLO WORLD", 6, 5, false);
+            Assert.Equal(new[] { "  hello     ", "   abc      ", "WORLD      Z" }, Screen.Of(3));
 
             Assert.True(device.Cls());
             Assert.All(Screen.Of(3), line => Assert.Equal(new string(' ', 12), line));
@@ -247,12 +248,14 @@ namespace PelnoVo.Tests
             display.labelY = 1;
             display.autoclearEnable = true;
             display.autoclearTimeOut = 2;
+            display.commentMaxWidth = 10;
             display.overlayEnable = true;
 
-            display.showEvent("ALARM", "pump");
+            display.showEvent("ALARM", "zone north wing 12");
             Assert.DoesNotContain("ALARM", Screen.Of(6)[3]);
             Assert.True(Screen.PumpUntil(() => Screen.Of(6)[3].StartsWith("ALARM", StringComparison.Ordinal), 5));
             Assert.Equal("ALARM", display.eventText);
+            Assert.Equal("zone north", display.commentText);
             Assert.StartsWith(DateTime.Now.ToString("dd/MM/yyyy"), Screen.Of(6)[0]);
             Assert.StartsWith("DIVE 7 ", Screen.Of(6)[1]);
             display.refresh("LABEL", "DIVE 8");

@@ -162,7 +162,7 @@ namespace PelnoVo
 				{
 					ii_autoClearTicRemaining = 2;
 					m_eventPending = aEvent;
-					m_commentPending = aComment;
+					m_commentPending = aComment.Length > m_commentMaxWidth && m_commentMaxWidth !=0 ? aComment.Substring (0,m_commentMaxWidth) : aComment;
 					return;
 				}
 			}

@@ -300,7 +300,7 @@ namespace PelnoVo {
       }
       else {
         if (x < m_overlay_width) {
-          vtxt_raw_writeXY(m_hSdk, 1, x, y, buffer);
+          vtxt_raw_writeXY(m_hSdk, 1, x, y, buffer.Substring(startIndex, numberCharacters));
         }
       }
       return true;
