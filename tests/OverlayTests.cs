@@ -208,6 +208,8 @@ namespace PelnoVo.Tests
             overlayManager manager = Application.OpenForms.OfType<overlayManager>().Single();
             Assert.True(manager.Visible);
             Assert.Equal("ABCD" + Environment.NewLine + "north", manager.Controls[0].Text);
+            display.eventText = "LATER";
+            Assert.True(Screen.PumpUntil(() => manager.Controls[0].Text.StartsWith("LATER", StringComparison.Ordinal), 3));
             display.overlayManager(false);
             Assert.False(manager.Visible);
 

@@ -6,7 +6,7 @@ namespace PelnoVo
 	/// <summary>
 	/// The emulated native overlay manager window that drives the overlay.
 	/// It tics the overlay once a second, and when shown displays the 
-	/// overlay's last message text.
+	/// overlay's current message text, updated on each tic.
 	/// </summary>
 	public class overlayManager : Form
 	{
@@ -55,26 +55,44 @@ namespace PelnoVo
 		///	<param name="a_abort">The overlay passes false; the window closes alike either way.</param>
 		public void Shutdown (bool a_abort)
 		{
+			// from another thread, such as the overlay's finalizer, the shutdown is posted to the
+			// window's own thread, and dropped once Windows Forms has shut down
+			if (InvokeRequired)
+			{
+				try
+				{
+					BeginInvoke (new Action<bool> (Shutdown), a_abort);
+				} catch
+				{
+				}
+				return;
+			}
 			iw_tic.Stop ();
 			Close ();
 		}
 
 		/// <summary>
-		/// The tic: the callback updates the overlay.
+		/// The tic: the callback updates the overlay, and the shown window its message text.
 		/// </summary>
 		private void cf_tic (object sender, EventArgs e)
 		{
 			if (ix_callback != null)
 			ix_callback (this, 0, 0);
+			cf_showMessage ();
 		}
 
 		/// <summary>
-		/// When shown, displays the overlay's last message text.
+		/// When shown, displays the overlay's current message text.
 		/// </summary>
-		protected override void OnVisibleChanged (EventArgs e)
+		private void cf_showMessage ()
 		{
 			if (Visible && ix_overlay != null)
 			iw_message.Text = ix_overlay.eventText + Environment.NewLine + ix_overlay.commentText;
+		}
+
+		protected override void OnVisibleChanged (EventArgs e)
+		{
+			cf_showMessage ();
 			base.OnVisibleChanged (e);
 		}
 	}
