@@ -1070,5 +1070,17 @@ namespace PelnoVo
             }
             return true;
         }
+        /** @brief List the encoder's own properties
+         * @return one table a property: name, description, type (N=number), current value
+         */
+        public override System.Collections.Generic.List<string[]> ListProperties()
+        {
+            System.Collections.Generic.List<string[]> properties = new System.Collections.Generic.List<string[]>();
+            properties.Add(new string[] { "useClipSDK", "1 to record clips with Axxon's clip SDK, 0 with the built in clipping", "N", ((ib_useClipSDK)?1:0).ToString() });
+            properties.Add(new string[] { "volume", "preview volume", "N", mp4api_preview_GetVolume(m_encoderHandle).ToString() });
+            properties.Add(new string[] { "mute", "preview mute state", "N", ii_mute.ToString() });
+            properties.Add(new string[] { "clipPreRoll", "clip pre-roll", "N", m_clipPreRollGops.ToString() });
+            return properties;
+        }
     }
 }

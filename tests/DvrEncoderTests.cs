@@ -157,6 +157,7 @@ namespace PelnoVo.Tests
             Assert.True(m_encoder.SetProperty("localBasePath", local));
             Assert.True(m_encoder.SetProperty("remoteBasePath", remote));
             Assert.Equal(remote, m_encoder.GetProperty("remoteBasePath"));
+            Assert.Contains(m_encoder.ListProperties(), p => p[0] == "remoteBasePath" && p[2] == "S" && p[3] == remote);
             m_encoder.fileTemplate = Path.Combine(local, "day", "rec");
             OpenOnStandIn("mpg");
 

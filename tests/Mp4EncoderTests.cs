@@ -70,6 +70,7 @@ namespace PelnoVo.Tests
             Assert.True(m_encoder.SetProperty("volume", 40));
             Assert.True(m_encoder.GetProperty("volume", ref value));
             Assert.Equal(40, value);
+            Assert.Contains(m_encoder.ListProperties(), p => p[0] == "volume" && p[2] == "N" && p[3] == "40");
             Assert.True(m_encoder.SetProperty("mute", 0));
             Assert.True(m_encoder.GetProperty("mute", ref value));
             Assert.Equal(0, value);

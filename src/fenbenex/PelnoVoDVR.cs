@@ -1700,6 +1700,16 @@ class PelnoVoDVR
 			}
 		return( false );
 	}
+
+	//========================================================
+	/// <summary>ListProperties - the DVR's own properties: name, description, type, value</summary>
+	public override System.Collections.Generic.List<string[]> ListProperties()
+	{
+		System.Collections.Generic.List<string[]> properties = new System.Collections.Generic.List<string[]>();
+		properties.Add( new string[] { "remoteBasePath", "base path of the files as the DVR sees them", "S", m_remoteBasePath } );
+		properties.Add( new string[] { "localBasePath", "base path of the files as seen here", "S", m_localBasePath } );
+		return( properties );
+	}
 }
 //========================================================
 }
