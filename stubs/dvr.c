@@ -5,7 +5,9 @@
  * and black-box files and writes each still as a blank BMP frame. Once it
  * listens it says so, then prints each command received on a line of its own.
  *
- *   dvr-standin PORT [MEDIATYPE]     MEDIATYPE: mpg (default), avi, asf, mp4, ts
+ *   dvr-standin PORT [MEDIATYPE [STILLDELAY]]
+ *     MEDIATYPE: mpg (default), avi, asf, mp4, ts
+ *     STILLDELAY: milliseconds it takes to save a still before it answers (default 0)
  */
 #include <arpa/inet.h>
 #include <netinet/in.h>
@@ -14,6 +16,7 @@
 #include <string.h>
 #include <sys/socket.h>
 #include <sys/time.h>
+#include <unistd.h>
 #include "stillframe.h"
 
 #define MSG_LEN      4096
@@ -33,6 +36,7 @@ static double record_start;
 static char record_file[NAME_LEN];
 static int blackbox_number;
 static int sequence_no;
+static int still_delay;
 
 static double now(void)
 {
@@ -160,6 +164,7 @@ static void answer(const char *cmd, char *reply)
         len = strlen(name);
         if (len > 4 && strcmp(name + len - 4, ".jpg") == 0)
             strcpy(name + len - 4, ".bmp");
+        usleep(still_delay * 1000);
         if (!stillframe_save_bmp(name)) {
             snprintf(reply, MSG_LEN, "CINSP: ERR STILL failed - Critical ENCODER failure. Please RESTART");
             return;
@@ -183,11 +188,13 @@ int main(int argc, char **argv)
     int s;
 
     if (argc < 2) {
-        fprintf(stderr, "usage: %s PORT [MEDIATYPE]\n", argv[0]);
+        fprintf(stderr, "usage: %s PORT [MEDIATYPE [STILLDELAY]]\n", argv[0]);
         return 2;
     }
     if (argc > 2)
         media_type = argv[2];
+    if (argc > 3)
+        still_delay = atoi(argv[3]);
     setvbuf(stdout, NULL, _IOLBF, 0);
 
     s = socket(AF_INET, SOCK_DGRAM, 0);

@@ -99,10 +99,14 @@ namespace PelnoVo.Tests
         [Fact]
         public void StillRequestThenStillSaveMovesTheStill()
         {
-            OpenOnStandIn("mpg");
+            OpenOnStandIn("mpg 2000"); // a DVR that takes 2 s to save its still
             string requested = Path.Combine(m_dir, "request.jpg");
             string saved = Path.Combine(m_dir, "saved.jpg");
             Assert.True(m_encoder.StillRequest(requested));
+            Assert.Equal(requested, m_encoder.stillName);
+            Assert.True(File.Exists(requested));
+            Assert.False(m_encoder.StillSave(Path.Combine(m_dir, "missing", "saved.jpg")));
+            Assert.Equal(5, m_encoder.getErrorCode());
             Assert.True(File.Exists(requested));
             Assert.True(m_encoder.StillSave(saved));
             Assert.False(File.Exists(requested));

@@ -289,7 +289,7 @@ class PelnoVoDVR
 			Source = new IPEndPoint( ipAddress, m_encoderCmd );
 
 			UDPClient = new UdpClient(AddressFamily.InterNetwork);
-			UDPClient.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, 1500); // timeout the recieve after 1.5 seconds
+			UDPClient.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, timeOutMilliSeconds); // timeout the recieve after the given time
 
 			try
 			{
@@ -1285,8 +1285,11 @@ class PelnoVoDVR
 			{
 				File.Move( m_stillName, asFilename );
 			}
-			catch
+			catch( Exception x )
 			{
+				m_errMessage = x.Message;
+				m_errCode = 5;
+				return( false );
 			}
 		}
 		m_errMessage = "OK";
