@@ -33,6 +33,8 @@ namespace PelnoVo.Tests
         {
             Assert.Equal("05/03/2024 14:07:09.123", zenmerexTools.date2str(new DateTime(2024, 3, 5, 14, 7, 9, 123).ToFileTime()));
             Assert.Equal(new DateTime(2024, 3, 5, 14, 7, 9).ToFileTime(), zenmerexTools.str2date("2024-03-05 14:07:09"));
+            long late = new DateTime(2024, 3, 25, 14, 7, 9, 123).ToFileTime();
+            Assert.Equal(late, zenmerexTools.str2date(zenmerexTools.date2str(late)));
         }
 
         [Fact]

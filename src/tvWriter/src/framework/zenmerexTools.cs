@@ -179,7 +179,9 @@ namespace PelnoVo
 
         public static long str2date(string aDateAsString)
         {
-            DateTime cr = DateTime.Parse(aDateAsString);
+            DateTime cr;
+            if (!DateTime.TryParseExact(aDateAsString, "dd/MM/yyyy HH:mm:ss.fff", null, System.Globalization.DateTimeStyles.None, out cr)) // as date2str writes it
+                cr = DateTime.Parse(aDateAsString);
             return (cr.ToFileTime());
         }
 
