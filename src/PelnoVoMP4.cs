@@ -647,8 +647,17 @@ namespace PelnoVo
             if (m_encoderHandle != 0)
             {
                 StillRequest(a_filename);
-                while (mp4api_image_IsStillValid (m_encoderHandle) == 0) // busy wait until the task is finished
+                int q_waited = 0;
+                while (mp4api_image_IsStillValid (m_encoderHandle) == 0) // busy wait until the task is finished, for 3 seconds at most
+                {
+                    if ((q_waited += 40) > 3000)
+                    {
+                        m_errMessage    = "Still Failed";
+                        m_errCode       = 5;
+                        return false;
+                    }
                     System.Threading.Thread.Sleep(40);
+                }
                 q_fileName          = a_filename;
                 m_errMessage        = "OK";
                 m_errCode           = 0;
