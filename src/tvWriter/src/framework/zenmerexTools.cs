@@ -171,16 +171,18 @@ namespace PelnoVo
             return res;
         }
         
+        const string c_dateFormat = "dd/MM/yyyy HH:mm:ss.fff"; // date2str writes it, str2date reads it
+
         public static string date2str(long aDateTime)
         {
             DateTime cr = DateTime.FromFileTime(aDateTime);
-            return (cr.ToString("dd/MM/yyyy HH:mm:ss.fff"));
+            return (cr.ToString(c_dateFormat));
         }
 
         public static long str2date(string aDateAsString)
         {
             DateTime cr;
-            if (!DateTime.TryParseExact(aDateAsString, "dd/MM/yyyy HH:mm:ss.fff", null, System.Globalization.DateTimeStyles.None, out cr)) // as date2str writes it
+            if (!DateTime.TryParseExact(aDateAsString, c_dateFormat, null, System.Globalization.DateTimeStyles.None, out cr))
                 cr = DateTime.Parse(aDateAsString);
             return (cr.ToFileTime());
         }
