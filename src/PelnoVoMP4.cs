@@ -753,7 +753,7 @@ namespace PelnoVo
         /** @brief Open a second connection for clip recording.
          *
          * A duplicate connection to the encoder is opened using the same class logic as Open(), but using a second file handle to the
-         * SDK located in m_completeHandle.
+         * SDK located in m_clipEncoderHandle.
          * @return Returns true if this copy of the encoder is opened for clip recordings, false otherwise
          */
         public override bool ClipOpen()

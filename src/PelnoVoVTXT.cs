@@ -79,7 +79,7 @@ namespace PelnoVo {
         if ((m_hSdk = vtxt_openNoQuery(Convert.ToInt32(m_device), m_overlay_width, m_overlay_height)) == 0) {
           return false;
         }
-      } else if (m_deviceType == VTXTDEVICETYPE.VTXTDEVICE_TCP) { // currently, renvofen_vtxt does not support TCP
+      } else if (m_deviceType == VTXTDEVICETYPE.VTXTDEVICE_TCP) { // currently, vtxtsdk does not support TCP
         m_deviceType = VTXTDEVICETYPE.VTXTDEVICE_COM;
         m_devicePath = "COM1:"; m_device = "1";
         if ((m_hSdk = vtxt_openNoQuery(Convert.ToInt32(m_device), m_overlay_width, m_overlay_height)) == 0) {

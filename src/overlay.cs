@@ -11,7 +11,7 @@ namespace PelnoVo
 	/// </summary>
 	public class overlay
 	{
-		// internal instance of the low level NETmcvtxt control.
+		// internal instance of the low level PelnoVoVTXT control.
 		private PelnoVoVTXT ix_sdk;
 		// internal instance of the emulated native overlay manager window.
 		private overlayManager iw_OverlayManager;
