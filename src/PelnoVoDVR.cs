@@ -391,17 +391,17 @@ class PelnoVoDVR
 				sResponse = SendMediaNET( sCommand );
 				if( sResponse.Length > 30 )
 				{
-					sCommand = zenmerexTools.f_getarg1( ref sResponse );
-					sCommand = zenmerexTools.f_getarg1( ref sResponse );
-					zenmerexTools.f_pop_atrval( sCommand, ref sAttr, ref sValue );
+					sCommand = PelnoVoTools.f_getarg1( ref sResponse );
+					sCommand = PelnoVoTools.f_getarg1( ref sResponse );
+					PelnoVoTools.f_pop_atrval( sCommand, ref sAttr, ref sValue );
 					// should be timecode
 					try{m_Timecode = Convert.ToDouble(sValue);}
 					catch
 					{
 						m_Timecode = 0;
 					}
-					zenmerexTools.f_pop_atrval( sResponse, ref sAttr, ref sValue );
-					m_fileName = zenmerexTools.basename( sValue );
+					PelnoVoTools.f_pop_atrval( sResponse, ref sAttr, ref sValue );
+					m_fileName = PelnoVoTools.basename( sValue );
 				}
 			}
 			return( m_fileName );
@@ -455,9 +455,9 @@ class PelnoVoDVR
 				if( sResponse.Length > 30 )
 				{
 					m_recLastQueryTime = lTime;
-					sCommand = zenmerexTools.f_getarg1( ref sResponse );
-					sCommand = zenmerexTools.f_getarg1( ref sResponse );
-					zenmerexTools.f_pop_atrval( sCommand, ref sAttr, ref sValue );
+					sCommand = PelnoVoTools.f_getarg1( ref sResponse );
+					sCommand = PelnoVoTools.f_getarg1( ref sResponse );
+					PelnoVoTools.f_pop_atrval( sCommand, ref sAttr, ref sValue );
 					// should be timecode
 					try{m_Timecode = Convert.ToDouble(sValue);}
 					catch
@@ -465,8 +465,8 @@ class PelnoVoDVR
 						m_Timecode = 0;
 					}
 
-					zenmerexTools.f_pop_atrval( sResponse, ref sAttr, ref sValue );
-					m_fileName = zenmerexTools.basename( sValue );
+					PelnoVoTools.f_pop_atrval( sResponse, ref sAttr, ref sValue );
+					m_fileName = PelnoVoTools.basename( sValue );
 				}
 			}
 			return( m_Timecode );
@@ -712,14 +712,14 @@ class PelnoVoDVR
 						string	sFilePath, sFilePrfx;
 						string	sClipPath, sClipPrfx;
 						string	sStillPath, sStillPrfx;
-						sFilePath = zenmerexTools.dirname( m_fileTemplate );
-						sFilePrfx = zenmerexTools.basename( m_fileTemplate );
-						sClipPath = zenmerexTools.dirname( m_clipTemplate );
-						sClipPrfx = zenmerexTools.basename( m_clipTemplate );
-						sStillPath = zenmerexTools.dirname( m_stillTemplate );
-						sStillPrfx = zenmerexTools.basename( m_stillTemplate );
+						sFilePath = PelnoVoTools.dirname( m_fileTemplate );
+						sFilePrfx = PelnoVoTools.basename( m_fileTemplate );
+						sClipPath = PelnoVoTools.dirname( m_clipTemplate );
+						sClipPrfx = PelnoVoTools.basename( m_clipTemplate );
+						sStillPath = PelnoVoTools.dirname( m_stillTemplate );
+						sStillPrfx = PelnoVoTools.basename( m_stillTemplate );
 						sCommand = "set setup "
-							+ "store_path=\"" + zenmerexTools.local2remoteFileName(
+							+ "store_path=\"" + PelnoVoTools.local2remoteFileName(
 								m_localBasePath, m_remoteBasePath, sFilePath ) + "\" "
 							+ "store_prefix=\"" + sFilePrfx
 							+ "\" store_add_ssno=false "
@@ -727,14 +727,14 @@ class PelnoVoDVR
 							+ "store_add_date=false "
 							+ "store_add_time=false "
 
-							+ "clip_path=\"" + zenmerexTools.local2remoteFileName(
+							+ "clip_path=\"" + PelnoVoTools.local2remoteFileName(
 								m_localBasePath, m_remoteBasePath, sClipPath ) + "\" "
 							+ "clip_prefix=\"" + sClipPrfx + "\" "
 							+ "clip_add_seqno=false "
 							+ "clip_add_date=false "
 							+ "clip_add_time=false "
 							
-							+"still_path=\"" + zenmerexTools.local2remoteFileName(
+							+"still_path=\"" + PelnoVoTools.local2remoteFileName(
 								m_localBasePath, m_remoteBasePath, sStillPath ) + "\" "
 							+ "still_prefix=\"" + sStillPrfx + "\" "
 							+ "still_add_seqno=false "
@@ -842,22 +842,22 @@ class PelnoVoDVR
 			string	 sFilePath, sFilePrfx;
 			string	 sClipPath, sClipPrfx;
 			string	 sStillPath, sStillPrfx;
-			sFilePath = zenmerexTools.dirname( a_fileExample );
-			sFilePrfx = zenmerexTools.basename( a_fileExample );
-			sClipPath = zenmerexTools.dirname( a_clipExample );
-			sClipPrfx = zenmerexTools.basename( a_clipExample );
-			sStillPath = zenmerexTools.dirname( a_stillExample );
-			sStillPrfx = zenmerexTools.basename( a_stillExample );
+			sFilePath = PelnoVoTools.dirname( a_fileExample );
+			sFilePrfx = PelnoVoTools.basename( a_fileExample );
+			sClipPath = PelnoVoTools.dirname( a_clipExample );
+			sClipPrfx = PelnoVoTools.basename( a_clipExample );
+			sStillPath = PelnoVoTools.dirname( a_stillExample );
+			sStillPrfx = PelnoVoTools.basename( a_stillExample );
 			sCommand = "set setup "
-				+ "store_path=\"" + zenmerexTools.local2remoteFileName(
+				+ "store_path=\"" + PelnoVoTools.local2remoteFileName(
 					m_localBasePath, m_remoteBasePath, sFilePath ) + "\" "
 				+ "store_prefix=\"" + sFilePrfx + "\" "
 
-				+ "clip_path=\"" + zenmerexTools.local2remoteFileName(
+				+ "clip_path=\"" + PelnoVoTools.local2remoteFileName(
 					m_localBasePath, m_remoteBasePath, sClipPath ) + "\" "
 				+ "clip_prefix=\"" + sClipPrfx + "\" "
 				
-				+ "still_path=\"" + zenmerexTools.local2remoteFileName(
+				+ "still_path=\"" + PelnoVoTools.local2remoteFileName(
 					m_localBasePath, m_remoteBasePath, sStillPath ) + "\" "
 				+ "still_prefix=\"" + sStillPrfx + "\""
 				;
@@ -887,10 +887,10 @@ class PelnoVoDVR
 			string			 sResponse;
 			string			 sFilePath;
 			string			 sFilePrfx;
-			sFilePath = zenmerexTools.dirname( m_fileTemplate );
-			sFilePrfx = zenmerexTools.basename( m_fileTemplate );
+			sFilePath = PelnoVoTools.dirname( m_fileTemplate );
+			sFilePrfx = PelnoVoTools.basename( m_fileTemplate );
 			sCommand = "set setup "
-				+ "store_path=\"" + zenmerexTools.local2remoteFileName(
+				+ "store_path=\"" + PelnoVoTools.local2remoteFileName(
 						m_localBasePath, m_remoteBasePath, sFilePath ) + "\" "
 				+ "store_prefix=\"" + sFilePrfx + "\"";
 				;
@@ -940,10 +940,10 @@ class PelnoVoDVR
 			string			 sResponse;
 			string			 sFilePath;
 			string			 sFilePrfx;
-			sFilePath = zenmerexTools.dirname( asFilename );
-			sFilePrfx = zenmerexTools.basename( asFilename );
+			sFilePath = PelnoVoTools.dirname( asFilename );
+			sFilePrfx = PelnoVoTools.basename( asFilename );
 			sCommand = "set setup "
-				+ "store_path=\"" + zenmerexTools.local2remoteFileName(
+				+ "store_path=\"" + PelnoVoTools.local2remoteFileName(
 						m_localBasePath, m_remoteBasePath, sFilePath ) + "\" "
 				+ "store_prefix=\"" + sFilePrfx + "\""
 				;
@@ -991,10 +991,10 @@ class PelnoVoDVR
 		string			 sResponse;
 		string			 sFilePath;
 		string			 sFilePrfx;
-		sFilePath = zenmerexTools.dirname( m_fileTemplate );
-		sFilePrfx = zenmerexTools.basename( m_fileTemplate );
+		sFilePath = PelnoVoTools.dirname( m_fileTemplate );
+		sFilePrfx = PelnoVoTools.basename( m_fileTemplate );
 		sCommand = "set setup "
-			+ "store_path=\"" + zenmerexTools.local2remoteFileName(
+			+ "store_path=\"" + PelnoVoTools.local2remoteFileName(
 					m_localBasePath, m_remoteBasePath, sFilePath ) + "\" "
 			+ "store_prefix=\"" + sFilePrfx + "\"";
 			;
@@ -1092,10 +1092,10 @@ class PelnoVoDVR
 			string			 sResponse;
 			string			 sFilePath;
 			string			 sFilePrfx;
-			sFilePath = zenmerexTools.dirname( asFilename );
-			sFilePrfx = zenmerexTools.basename( asFilename );
+			sFilePath = PelnoVoTools.dirname( asFilename );
+			sFilePrfx = PelnoVoTools.basename( asFilename );
 			sCommand = "set setup "
-				+ "still_path=\"" + zenmerexTools.local2remoteFileName(
+				+ "still_path=\"" + PelnoVoTools.local2remoteFileName(
 						m_localBasePath, m_remoteBasePath, sFilePath ) + "\" "
 				+ "still_prefix=\"" + sFilePrfx + "\" "
 				+ "still_add_seqno=false "
@@ -1105,7 +1105,7 @@ class PelnoVoDVR
 			sResponse = SendMediaNET( sCommand );
 			// send still to Encoder
 			sResponse = SendMediaNET( "still "
-					+ zenmerexTools.local2remoteFileName(
+					+ PelnoVoTools.local2remoteFileName(
 						m_localBasePath, m_remoteBasePath, asFilename ));
 			
 			// do a synchronous save
@@ -1119,7 +1119,7 @@ class PelnoVoDVR
 			{
 				if( sResponse.Length > 13 )
 				{
-					m_stillName = zenmerexTools.remote2localFileName(
+					m_stillName = PelnoVoTools.remote2localFileName(
 								m_localBasePath, m_remoteBasePath, sResponse.Substring(13) );
 
 					// still format workaround check fileexists(bmp) -> convert to jpg
@@ -1190,17 +1190,17 @@ class PelnoVoDVR
 			string			 sResponse;
 			string			 sFilePath;
 			string			 sFilePrfx;
-			sFilePath = zenmerexTools.dirname( asFilename );
-			sFilePrfx = zenmerexTools.basename( asFilename );
+			sFilePath = PelnoVoTools.dirname( asFilename );
+			sFilePrfx = PelnoVoTools.basename( asFilename );
 			sCommand = "set setup "
-				+ "still_path=\"" + zenmerexTools.local2remoteFileName(
+				+ "still_path=\"" + PelnoVoTools.local2remoteFileName(
 						m_localBasePath, m_remoteBasePath, sFilePath ) + "\" "
 				+ "still_prefix=\"" + sFilePrfx + "\""
 				;
 			sResponse = SendMediaNET( sCommand );
 			// send still to Encoder
 			sResponse = SendMediaNETex( "still "
-					+ zenmerexTools.local2remoteFileName(
+					+ PelnoVoTools.local2remoteFileName(
 						m_localBasePath, m_remoteBasePath, asFilename ), 3000 );
 			
 			// do a synchronous save
@@ -1214,7 +1214,7 @@ class PelnoVoDVR
 			{
 				if( sResponse.Length > 13 )
 				{
-					m_stillName = zenmerexTools.remote2localFileName( 
+					m_stillName = PelnoVoTools.remote2localFileName( 
 						m_localBasePath, m_remoteBasePath, 
 						sResponse.Substring( 13 ));
 
@@ -1330,17 +1330,17 @@ class PelnoVoDVR
 			StringBuilder			sbClipName = new StringBuilder(1024);
 			mp4api_templateEval( m_clipTemplate, m_mediaType, m_clipNumber, sbClipName );
 			string					sClipName = sbClipName.ToString();
-			sClipPath = zenmerexTools.dirname( sClipName );
-			sClipPrfx = zenmerexTools.basename( sClipName );
+			sClipPath = PelnoVoTools.dirname( sClipName );
+			sClipPrfx = PelnoVoTools.basename( sClipName );
 			sCommand = "set setup clip_path=\""
-					+ zenmerexTools.local2remoteFileName( m_localBasePath, 
+					+ PelnoVoTools.local2remoteFileName( m_localBasePath, 
 						m_remoteBasePath, sClipPath )
 					+ "\" "
 					+ "clip_prefix=\"" + sClipPrfx + "\"";
 			sResponse = SendMediaNET( sCommand );
 			
 			// Clip
-			sCommand = "clipstart " + zenmerexTools.local2remoteFileName(
+			sCommand = "clipstart " + PelnoVoTools.local2remoteFileName(
 					m_localBasePath, m_remoteBasePath, sClipName );
 			sResponse = SendMediaNET( sCommand );
 			if( !sResponse.StartsWith( "CINSP: CLIPSTART ok", StringComparison.Ordinal ))
@@ -1393,10 +1393,10 @@ class PelnoVoDVR
 			mp4api_templateEval( asFilename, m_mediaType, m_clipNumber, sbClipName );
 			string					sClipName = sbClipName.ToString();
 
-			sClipPath = zenmerexTools.dirname( sClipName );
-			sClipPrfx = zenmerexTools.basename( sClipName );
+			sClipPath = PelnoVoTools.dirname( sClipName );
+			sClipPrfx = PelnoVoTools.basename( sClipName );
 			sCommand = "set setup clip_path=\"" 
-					+ zenmerexTools.local2remoteFileName( m_localBasePath, 
+					+ PelnoVoTools.local2remoteFileName( m_localBasePath, 
 						m_remoteBasePath, sClipPath )
 					+ "\" "
 					+ "clip_prefix=\"" + sClipPrfx + "\"";
@@ -1407,12 +1407,12 @@ class PelnoVoDVR
 			if( m_mediaCodec.ToUpper() == "MP4" )
 				{
 				sCommand = "clipfor " + aDuration.ToString() + " " 
-					+ zenmerexTools.local2remoteFileName( m_localBasePath, 
+					+ PelnoVoTools.local2remoteFileName( m_localBasePath, 
 						m_remoteBasePath, sClipName );
 				}
 			else
 				{
-				sCommand = "clipstart " + zenmerexTools.local2remoteFileName(
+				sCommand = "clipstart " + PelnoVoTools.local2remoteFileName(
 						m_localBasePath, m_remoteBasePath, sClipName );
 				}
 			sResponse = SendMediaNET( sCommand );
@@ -1464,10 +1464,10 @@ class PelnoVoDVR
 		StringBuilder			sbClipName = new StringBuilder(1024);
 		mp4api_templateEval( m_clipTemplate, m_mediaType, m_clipNumber, sbClipName );
 		string					sClipName = sbClipName.ToString();
-		sClipPath = zenmerexTools.dirname( sClipName );
-		sClipPrfx = zenmerexTools.basename( sClipName );
+		sClipPath = PelnoVoTools.dirname( sClipName );
+		sClipPrfx = PelnoVoTools.basename( sClipName );
 		sCommand = "set setup "
-				+ "clip_path=\"" + zenmerexTools.local2remoteFileName(
+				+ "clip_path=\"" + PelnoVoTools.local2remoteFileName(
 					m_localBasePath, m_remoteBasePath, sClipPath ) + "\" "
 				+ "clip_prefix=\"" + sClipPrfx + "\"";
 		sResponse = SendMediaNET( sCommand );
@@ -1477,12 +1477,12 @@ class PelnoVoDVR
 		if( m_mediaCodec.ToUpper() == "MP4" )
 			{
 			sCommand = "clipfor " + aDuration.ToString() + " "
-					+ zenmerexTools.local2remoteFileName(
+					+ PelnoVoTools.local2remoteFileName(
 						m_localBasePath, m_remoteBasePath, sClipName );
 			}
 		else
 			{
-			sCommand = "clipstart " + zenmerexTools.local2remoteFileName(
+			sCommand = "clipstart " + PelnoVoTools.local2remoteFileName(
 					m_localBasePath, m_remoteBasePath, sClipName );
 			}
 		sResponse = SendMediaNET( sCommand );

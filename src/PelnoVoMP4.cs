@@ -706,19 +706,19 @@ namespace PelnoVo
             
             if (m_encoderHandle != 0)
             {
-                string temp = zenmerexTools.dirname(a_filename);
+                string temp = PelnoVoTools.dirname(a_filename);
                 if (!(Directory.Exists (temp)))
                 {
                     try
                     {
-                        System.IO.Directory.CreateDirectory (zenmerexTools.dirname(a_filename));
+                        System.IO.Directory.CreateDirectory (PelnoVoTools.dirname(a_filename));
                     }
                     catch {}
                 }
                 q_tmpFilename = ".tmp.bmp";
                 try
                 {
-                    q_tmpFilename = zenmerexTools.dirname(a_filename)+"\\.tmp.bmp";
+                    q_tmpFilename = PelnoVoTools.dirname(a_filename)+"\\.tmp.bmp";
                 }
                 catch {}
                 mp4api_image_SaveStill(m_encoderHandle, q_tmpFilename);

@@ -934,7 +934,7 @@ namespace PelnoVo
 
 			if (! System.IO.File.Exists (fName))
 			{
-				fName = zenmerexTools.dirname (this.m_currentFilename) + "/" + filename;
+				fName = PelnoVoTools.dirname (this.m_currentFilename) + "/" + filename;
 				if (! System.IO.File.Exists (fName))
 				return false;
 			}
@@ -1029,7 +1029,7 @@ namespace PelnoVo
 			{
 				// no, ok, create the full path name offset from the directory the config 
 				// file is in ..
-				fName = zenmerexTools.dirname (this.m_currentFilename) + "/" + filename;
+				fName = PelnoVoTools.dirname (this.m_currentFilename) + "/" + filename;
 				if (! System.IO.File.Exists (fName))
 				return false;
 			}
@@ -1122,9 +1122,9 @@ namespace PelnoVo
 		public bool saveOverlayText (string filename, System.Windows.Forms.Label[] a_lines, int a_nLines, int a_maxWidth, int a_maxHeight)
 		{
 			string fName = filename;
-			string path = zenmerexTools.dirname (filename);
+			string path = PelnoVoTools.dirname (filename);
 			if (path == "")
-			fName = zenmerexTools.dirname (this.m_currentFilename) + "/" + filename;
+			fName = PelnoVoTools.dirname (this.m_currentFilename) + "/" + filename;
 			string str;
 			string fileLine;
 			bool isSkiLine;

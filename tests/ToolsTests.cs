@@ -8,81 +8,81 @@ using Xunit;
 
 namespace PelnoVo.Tests
 {
-    public class ZenmerexToolsTests : WithTempDirectory
+    public class PelnoVoToolsTests : WithTempDirectory
     {
 
         [Fact]
         public void ParseTemplateTakesNamesFromTheBag()
         {
-            zenmerexPropertyBag bag = new zenmerexPropertyBag();
+            PelnoVoPropertyBag bag = new PelnoVoPropertyBag();
             bag.add("Diver", "Smith");
             bag.add("site", "A1");
-            Assert.Equal("Smith at A1, costs $5, C:\\rec\\A1\\", zenmerexTools.parseTemplate("${diver} at ${SITE}${unknown}, costs $5, C:\\rec\\${site}\\", bag));
+            Assert.Equal("Smith at A1, costs $5, C:\\rec\\A1\\", PelnoVoTools.parseTemplate("${diver} at ${SITE}${unknown}, costs $5, C:\\rec\\${site}\\", bag));
         }
 
         [Fact]
         public void TimecodesConvertBothWays()
         {
-            Assert.Equal("01:02:05:12", zenmerexTools.tc2string(3725.5));
-            Assert.Equal(3725.48, zenmerexTools.string2tc("01:02:05:12"), 6);
-            Assert.Equal(0, zenmerexTools.string2tc("12:30"));
+            Assert.Equal("01:02:05:12", PelnoVoTools.tc2string(3725.5));
+            Assert.Equal(3725.48, PelnoVoTools.string2tc("01:02:05:12"), 6);
+            Assert.Equal(0, PelnoVoTools.string2tc("12:30"));
         }
 
         [Fact]
         public void DatesConvertBothWays()
         {
-            Assert.Equal("05/03/2024 14:07:09.123", zenmerexTools.date2str(new DateTime(2024, 3, 5, 14, 7, 9, 123).ToFileTime()));
-            Assert.Equal(new DateTime(2024, 3, 5, 14, 7, 9).ToFileTime(), zenmerexTools.str2date("2024-03-05 14:07:09"));
+            Assert.Equal("05/03/2024 14:07:09.123", PelnoVoTools.date2str(new DateTime(2024, 3, 5, 14, 7, 9, 123).ToFileTime()));
+            Assert.Equal(new DateTime(2024, 3, 5, 14, 7, 9).ToFileTime(), PelnoVoTools.str2date("2024-03-05 14:07:09"));
             long late = new DateTime(2024, 3, 25, 14, 7, 9, 123).ToFileTime();
-            Assert.Equal(late, zenmerexTools.str2date(zenmerexTools.date2str(late)));
+            Assert.Equal(late, PelnoVoTools.str2date(PelnoVoTools.date2str(late)));
         }
 
         [Fact]
         public void PathPartsOnBothSeparators()
         {
-            Assert.Equal("f0001.mpg", zenmerexTools.basename("C:\\rec\\f0001.mpg"));
-            Assert.Equal("f.mpg", zenmerexTools.basename("/data/rec/f.mpg"));
-            Assert.Equal("f.mpg", zenmerexTools.basename("C:\\data/rec\\day/f.mpg"));
-            Assert.Equal("f.mpg", zenmerexTools.basename("f.mpg"));
-            Assert.Equal("", zenmerexTools.basename(null));
-            Assert.Equal("rec/f.mpg", zenmerexTools.basenameWithLastPath("/data/rec/f.mpg"));
-            Assert.Equal("rec\\f.mpg", zenmerexTools.basenameWithLastPath("C:\\rec\\f.mpg"));
-            Assert.Equal("f.mpg", zenmerexTools.basenameWithLastPath("rec/f.mpg"));
-            Assert.Equal("/data/rec", zenmerexTools.dirname("/data/rec/f.mpg"));
-            Assert.Equal("", zenmerexTools.dirname(""));
+            Assert.Equal("f0001.mpg", PelnoVoTools.basename("C:\\rec\\f0001.mpg"));
+            Assert.Equal("f.mpg", PelnoVoTools.basename("/data/rec/f.mpg"));
+            Assert.Equal("f.mpg", PelnoVoTools.basename("C:\\data/rec\\day/f.mpg"));
+            Assert.Equal("f.mpg", PelnoVoTools.basename("f.mpg"));
+            Assert.Equal("", PelnoVoTools.basename(null));
+            Assert.Equal("rec/f.mpg", PelnoVoTools.basenameWithLastPath("/data/rec/f.mpg"));
+            Assert.Equal("rec\\f.mpg", PelnoVoTools.basenameWithLastPath("C:\\rec\\f.mpg"));
+            Assert.Equal("f.mpg", PelnoVoTools.basenameWithLastPath("rec/f.mpg"));
+            Assert.Equal("/data/rec", PelnoVoTools.dirname("/data/rec/f.mpg"));
+            Assert.Equal("", PelnoVoTools.dirname(""));
         }
 
         [Fact]
         public void FileNamesMapBetweenLocalAndRemoteBases()
         {
-            Assert.Equal("D:\\dvr/day/f.mpg", zenmerexTools.local2remoteFileName("/srv/video", "D:\\dvr", "/srv/video/day/f.mpg"));
-            Assert.Equal("/other/f.mpg", zenmerexTools.local2remoteFileName("/srv/video", "D:\\dvr", "/other/f.mpg"));
-            Assert.Equal("/srv/video/day/f.mpg", zenmerexTools.local2remoteFileName("/srv/video", "", "/srv/video/day/f.mpg"));
-            Assert.Equal("/srv/video\\day\\f.mpg", zenmerexTools.remote2localFileName("/srv/video", "D:\\dvr", "D:\\dvr\\day\\f.mpg"));
-            Assert.Equal("E:\\f.mpg", zenmerexTools.remote2localFileName("/srv/video", "D:\\dvr", "E:\\f.mpg"));
+            Assert.Equal("D:\\dvr/day/f.mpg", PelnoVoTools.local2remoteFileName("/srv/video", "D:\\dvr", "/srv/video/day/f.mpg"));
+            Assert.Equal("/other/f.mpg", PelnoVoTools.local2remoteFileName("/srv/video", "D:\\dvr", "/other/f.mpg"));
+            Assert.Equal("/srv/video/day/f.mpg", PelnoVoTools.local2remoteFileName("/srv/video", "", "/srv/video/day/f.mpg"));
+            Assert.Equal("/srv/video\\day\\f.mpg", PelnoVoTools.remote2localFileName("/srv/video", "D:\\dvr", "D:\\dvr\\day\\f.mpg"));
+            Assert.Equal("E:\\f.mpg", PelnoVoTools.remote2localFileName("/srv/video", "D:\\dvr", "E:\\f.mpg"));
         }
 
         [Fact]
         public void RepliesSplitIntoArgumentsAndAttributes()
         {
             string reply = "CINSP: timecode=12.5 filename=C:\\rec\\f0001.mpg";
-            Assert.Equal("CINSP:", zenmerexTools.f_getarg1(reply));
-            Assert.Equal("CINSP:", zenmerexTools.f_getarg1(ref reply));
-            Assert.Equal("timecode=12.5", zenmerexTools.f_getarg1(ref reply));
+            Assert.Equal("CINSP:", PelnoVoTools.f_getarg1(reply));
+            Assert.Equal("CINSP:", PelnoVoTools.f_getarg1(ref reply));
+            Assert.Equal("timecode=12.5", PelnoVoTools.f_getarg1(ref reply));
             Assert.Equal("filename=C:\\rec\\f0001.mpg", reply);
 
             string attribute = "", value = "";
-            Assert.Equal("", zenmerexTools.f_pop_atrval("timecode=12.5", ref attribute, ref value));
+            Assert.Equal("", PelnoVoTools.f_pop_atrval("timecode=12.5", ref attribute, ref value));
             Assert.Equal(new[] { "timecode", "12.5" }, new[] { attribute, value });
-            Assert.Equal("prefix=x", zenmerexTools.f_pop_atrval("path=\"C:\\my rec\"  prefix=x", ref attribute, ref value));
+            Assert.Equal("prefix=x", PelnoVoTools.f_pop_atrval("path=\"C:\\my rec\"  prefix=x", ref attribute, ref value));
             Assert.Equal(new[] { "path", "C:\\my rec" }, new[] { attribute, value });
-            Assert.Equal("", zenmerexTools.f_pop_atrval("name='a b'", ref attribute, ref value));
+            Assert.Equal("", PelnoVoTools.f_pop_atrval("name='a b'", ref attribute, ref value));
             Assert.Equal("a b", value);
-            Assert.Equal("rest of it", zenmerexTools.f_pop_atrval("plain rest of it", ref attribute, ref value));
+            Assert.Equal("rest of it", PelnoVoTools.f_pop_atrval("plain rest of it", ref attribute, ref value));
             Assert.Equal(new[] { "", "plain" }, new[] { attribute, value });
 
             string quoted = "a=\"x y\" b";
-            Assert.Equal("a=\"x y\"", zenmerexTools.f_getarg1(ref quoted));
+            Assert.Equal("a=\"x y\"", PelnoVoTools.f_getarg1(ref quoted));
             Assert.Equal("b", quoted);
         }
 
@@ -92,9 +92,9 @@ namespace PelnoVo.Tests
             File.WriteAllText(Path.Combine(m_dir, "one.ovl"), "");
             File.WriteAllText(Path.Combine(m_dir, "two.txt"), "");
             ListBox box = new ListBox();
-            Assert.True(zenmerexTools.LoadListFromDirectory(m_dir, "*.ovl", box));
+            Assert.True(PelnoVoTools.LoadListFromDirectory(m_dir, "*.ovl", box));
             Assert.Equal(new object[] { "one.ovl" }, box.Items.Cast<object>());
-            Assert.False(zenmerexTools.LoadListFromDirectory(Path.Combine(m_dir, "missing"), "*", box));
+            Assert.False(PelnoVoTools.LoadListFromDirectory(Path.Combine(m_dir, "missing"), "*", box));
         }
 
         [Fact]
@@ -104,22 +104,22 @@ namespace PelnoVo.Tests
             File.WriteAllText(Path.Combine(source, "top.txt"), "top");
             File.WriteAllText(Path.Combine(source, "sub", "deep.txt"), "deep");
 
-            Assert.True(zenmerexTools.DirectoryCopy(source, Path.Combine(m_dir, "flat"), false));
+            Assert.True(PelnoVoTools.DirectoryCopy(source, Path.Combine(m_dir, "flat"), false));
             Assert.True(File.Exists(Path.Combine(m_dir, "flat", "top.txt")));
             Assert.False(Directory.Exists(Path.Combine(m_dir, "flat", "sub")));
 
-            Assert.True(zenmerexTools.DirectoryCopy(source, Path.Combine(m_dir, "tree"), true));
+            Assert.True(PelnoVoTools.DirectoryCopy(source, Path.Combine(m_dir, "tree"), true));
             Assert.Equal("deep", File.ReadAllText(Path.Combine(m_dir, "tree", "sub", "deep.txt")));
-            Assert.False(zenmerexTools.DirectoryCopy(Path.Combine(m_dir, "missing"), Path.Combine(m_dir, "none"), true));
+            Assert.False(PelnoVoTools.DirectoryCopy(Path.Combine(m_dir, "missing"), Path.Combine(m_dir, "none"), true));
         }
     }
 
-    public class ZenmerexPropertyBagTests
+    public class PelnoVoPropertyBagTests
     {
         [Fact]
         public void AddReplacesAndRefusesPastItsSize()
         {
-            zenmerexPropertyBag bag = new zenmerexPropertyBag(2);
+            PelnoVoPropertyBag bag = new PelnoVoPropertyBag(2);
             Assert.True(bag.add("depth", "10"));
             Assert.True(bag.add("depth", "12"));
             Assert.True(bag.add("live", "true"));
@@ -136,7 +136,7 @@ namespace PelnoVo.Tests
         [Fact]
         public void QueryAndUpdateIgnoreCase()
         {
-            zenmerexPropertyBag bag = new zenmerexPropertyBag();
+            PelnoVoPropertyBag bag = new PelnoVoPropertyBag();
             bag.add("Site", "A1");
             Assert.Equal("A1", bag.query("site", "none"));
             Assert.Equal("none", bag.query("diver", "none"));
@@ -151,7 +151,7 @@ namespace PelnoVo.Tests
         }
     }
 
-    public class ZenmerexRegistryTests : IDisposable
+    public class PelnoVoRegistryTests : IDisposable
     {
         const string c_key = "Software\\PelnoVoTests";
 
@@ -163,22 +163,22 @@ namespace PelnoVo.Tests
         [Fact]
         public void ValuesSetAreReadBack()
         {
-            Assert.True(ZENMEREXRegistry.setString("HKCU", c_key, "operator", "Smith"));
-            Assert.Equal("Smith", ZENMEREXRegistry.getString(ZENMEREXRegistry.ZENMEREX_REGKEY.HKCU, c_key, "operator"));
-            Assert.True(ZENMEREXRegistry.setBool("HKCU", c_key, "live", true));
-            Assert.True(ZENMEREXRegistry.getBool("HKCU", c_key, "live", false));
-            Assert.True(ZENMEREXRegistry.setLong("HKCU", c_key, "depth", 42));
-            Assert.Equal(42, ZENMEREXRegistry.getLong("HKCU", c_key, "depth", 0));
-            Assert.Equal(42UL, ZENMEREXRegistry.getDWORD(ZENMEREXRegistry.ZENMEREX_REGKEY.HKCU, c_key, "depth"));
+            Assert.True(PelnoVoRegistry.setString("HKCU", c_key, "operator", "Smith"));
+            Assert.Equal("Smith", PelnoVoRegistry.getString(PelnoVoRegistry.PELNOVO_REGKEY.HKCU, c_key, "operator"));
+            Assert.True(PelnoVoRegistry.setBool("HKCU", c_key, "live", true));
+            Assert.True(PelnoVoRegistry.getBool("HKCU", c_key, "live", false));
+            Assert.True(PelnoVoRegistry.setLong("HKCU", c_key, "depth", 42));
+            Assert.Equal(42, PelnoVoRegistry.getLong("HKCU", c_key, "depth", 0));
+            Assert.Equal(42UL, PelnoVoRegistry.getDWORD(PelnoVoRegistry.PELNOVO_REGKEY.HKCU, c_key, "depth"));
         }
 
         [Fact]
         public void MissingValuesGiveTheDefault()
         {
-            Assert.Equal("none", ZENMEREXRegistry.getString("HKCU", c_key + "\\Missing", "operator", "none"));
-            ZENMEREXRegistry.setString(ZENMEREXRegistry.ZENMEREX_REGKEY.HKCU, c_key, "other", "x");
-            Assert.Equal(7UL, ZENMEREXRegistry.getDWORD("HKCU", c_key, "depth", 7));
-            Assert.Equal("", ZENMEREXRegistry.getString("HKCU", c_key, "operator"));
+            Assert.Equal("none", PelnoVoRegistry.getString("HKCU", c_key + "\\Missing", "operator", "none"));
+            PelnoVoRegistry.setString(PelnoVoRegistry.PELNOVO_REGKEY.HKCU, c_key, "other", "x");
+            Assert.Equal(7UL, PelnoVoRegistry.getDWORD("HKCU", c_key, "depth", 7));
+            Assert.Equal("", PelnoVoRegistry.getString("HKCU", c_key, "operator"));
         }
     }
 

@@ -2,14 +2,14 @@ using System;
 
 namespace PelnoVo
 {
-    class zenmerexPropertyBag
+    class PelnoVoPropertyBag
     {
         string[] m_property;
         string[] m_value;
         int m_nProperties;
         int m_maxProperties;
 
-        public zenmerexPropertyBag()
+        public PelnoVoPropertyBag()
         {
             m_maxProperties = 100;
             m_nProperties = 0;
@@ -17,7 +17,7 @@ namespace PelnoVo
             m_value = new string[m_maxProperties];
         }
 
-        public zenmerexPropertyBag(int nProperties)
+        public PelnoVoPropertyBag(int nProperties)
         {
             m_maxProperties = nProperties;
             m_nProperties = 0;

@@ -5,7 +5,7 @@ using System.Management;
 
 namespace PelnoVo
 {
-    class zenmerexTools
+    class PelnoVoTools
     {
         static int getVarSubArg(string a_target, ref string a_variable )
         {
@@ -26,7 +26,7 @@ namespace PelnoVo
             return len;
         }
 
-        public static string parseTemplate(string a_template, zenmerexPropertyBag a_bag)
+        public static string parseTemplate(string a_template, PelnoVoPropertyBag a_bag)
         {
             string template = a_template;
             string res = "";

@@ -5,14 +5,14 @@ namespace PelnoVo
 {
 	// Wrapper for Registry functions
 
-	class ZENMEREXRegistry
+	class PelnoVoRegistry
 	
 	{
 
         // ENUMS
         // Identifies the Registry Root Keys as an Enum.  Converted "HKEY_" to "HKCR"
         // to avoid underscores in Enum
-        public enum ZENMEREX_REGKEY 
+        public enum PELNOVO_REGKEY 
         {
             HKCR = 1,  //HKCR = Hive Key Classes Root
             HKLM = 2,  //HKLM = Hive Key Local Machine
@@ -26,17 +26,17 @@ namespace PelnoVo
 
         //OVERLOADED READ METHODS
         
-        public static string getString(ZENMEREX_REGKEY regKey, string a_keyPath, string a_keyName, string a_default) {
+        public static string getString(PELNOVO_REGKEY regKey, string a_keyPath, string a_keyName, string a_default) {
             //Overloaded getString Method takes regKey as an Enum
             Microsoft.Win32.RegistryKey regTable = null;
             switch (regKey) {
-                case ZENMEREX_REGKEY.HKCR:
+                case PELNOVO_REGKEY.HKCR:
                     regTable = Microsoft.Win32.Registry.ClassesRoot;
                     break;
-                case ZENMEREX_REGKEY.HKLM:
+                case PELNOVO_REGKEY.HKLM:
                     regTable = Microsoft.Win32.Registry.LocalMachine;
                     break;
-                case ZENMEREX_REGKEY.HKCU:
+                case PELNOVO_REGKEY.HKCU:
                     regTable = Microsoft.Win32.Registry.CurrentUser;
                     break;
                 default:
@@ -68,7 +68,7 @@ namespace PelnoVo
         }
 
         //Secondary overload allows for call without default value
-        public static string getString(ZENMEREX_REGKEY a_regKey, string a_keyPath, string a_keyName)
+        public static string getString(PELNOVO_REGKEY a_regKey, string a_keyPath, string a_keyName)
         {
             return getString(a_regKey, a_keyPath, a_keyName, "");
         }
@@ -121,19 +121,19 @@ namespace PelnoVo
 
         //OVERLOADED write methods.
 
-        public static Boolean setString(ZENMEREX_REGKEY a_regKey, string a_keyPath, string a_keyName, object a_keyValue)
+        public static Boolean setString(PELNOVO_REGKEY a_regKey, string a_keyPath, string a_keyName, object a_keyValue)
         {
             Microsoft.Win32.RegistryKey regTable = null;
 
             switch (a_regKey)
             {
-                case ZENMEREX_REGKEY.HKCR:
+                case PELNOVO_REGKEY.HKCR:
                     regTable = Microsoft.Win32.Registry.ClassesRoot;
                     break;
-                case ZENMEREX_REGKEY.HKLM:
+                case PELNOVO_REGKEY.HKLM:
                     regTable = Microsoft.Win32.Registry.LocalMachine;
                     break;
-                case ZENMEREX_REGKEY.HKCU:
+                case PELNOVO_REGKEY.HKCU:
                     regTable = Microsoft.Win32.Registry.CurrentUser;
                     break;
                 default:
@@ -208,9 +208,9 @@ namespace PelnoVo
         }
 
         // Overloaded getDWORD functions
-        // ZENMEREX_REGKEY overload allows you to pass in an enum
+        // PELNOVO_REGKEY overload allows you to pass in an enum
         // string overload allows you to pass a string
-        public static ulong getDWORD(ZENMEREX_REGKEY regKey, string a_keyPath, string a_keyName, long a_default)
+        public static ulong getDWORD(PELNOVO_REGKEY regKey, string a_keyPath, string a_keyName, long a_default)
         {
             ulong returnValue;
        
@@ -232,7 +232,7 @@ namespace PelnoVo
             return returnValue;
         }
 
-        public static ulong getDWORD(ZENMEREX_REGKEY regKey, string a_keyPath, string a_keyName)
+        public static ulong getDWORD(PELNOVO_REGKEY regKey, string a_keyPath, string a_keyName)
         {
             ulong returnValue;
 
