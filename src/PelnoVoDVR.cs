@@ -556,22 +556,22 @@ class PelnoVoDVR
 						break;
 					case "CINSP: set preview LOCAL OK":
 						m_errMessage = "Encoder Open OK : PreviewDisabled";
-						m_errCode = 4097;
+						m_errCode = PelnoVoEncoderErrorCode.E_NOPREVIEW;
 						break;
 					case "CINSP: set preview FAILED":
 						m_errMessage = "Encoder Open OK : PreviewFailed";
-						m_errCode = 4097;
+						m_errCode = PelnoVoEncoderErrorCode.E_NOPREVIEW;
 						break;
 					default:
 						m_errMessage = "No Response";
-						m_errCode = 256;
+						m_errCode = PelnoVoEncoderErrorCode.E_NOTOPEN;
 						break;
 					}
 				}
 				else
 				{
 					m_errMessage = "Not Open";
-					m_errCode = 256;
+					m_errCode = PelnoVoEncoderErrorCode.E_NOTOPEN;
 				}
 			}
 			else
@@ -666,13 +666,13 @@ class PelnoVoDVR
 							break;
 						case "CINSP: set preview LOCAL OK":
 							m_errMessage = "Encoder GetPreview(" + m_w1Hnd.ToString() + ") Refused";
-							m_errCode = 4097;
+							m_errCode = PelnoVoEncoderErrorCode.E_NOPREVIEW;
 							mnapi_udp_close( m_encoderHandle );
 							m_encoderHandle = 0;
 							return( false );
 						case "CINSP: set preview FAILED":
 							m_errMessage = "Encoder GetPreview Failed";
-							m_errCode = 4097;
+							m_errCode = PelnoVoEncoderErrorCode.E_NOPREVIEW;
 							mnapi_udp_close( m_encoderHandle );
 							m_encoderHandle = 0;
 							return( false );
@@ -680,19 +680,19 @@ class PelnoVoDVR
 							if( sResponse.Length > 0 )
 							{
 								m_errMessage = "Encoder Garbled Response [" + sResponse + "]";
-								m_errCode = 3;
+								m_errCode = PelnoVoEncoderErrorCode.E_CONNECT;
 							}
 							else if( !_isDVR_remote(false))
 							{
 								m_errMessage = "Encoder OffLine";
 								m_errCode = 0;
 								m_errMessage = "Encoder OffLine";
-								m_errCode = 3;
+								m_errCode = PelnoVoEncoderErrorCode.E_CONNECT;
 							}
 							else
 							{
 								m_errMessage = "Encoder OffLine";
-								m_errCode = 3;
+								m_errCode = PelnoVoEncoderErrorCode.E_CONNECT;
 							}
 							mnapi_udp_close( m_encoderHandle );
 							m_encoderHandle = 0;
@@ -777,28 +777,28 @@ class PelnoVoDVR
 					else
 					{
 						m_errMessage = "Could not initialise UDP Port";
-						m_errCode = 3;
+						m_errCode = PelnoVoEncoderErrorCode.E_CONNECT;
 						return( false );
 					}
 				}
 				else
 				{
 					m_errMessage = "Encoder NotResponding";
-					m_errCode = 3;
+					m_errCode = PelnoVoEncoderErrorCode.E_CONNECT;
 					return( false );
 				}
 			}
 			else
 			{
 				m_errMessage = "Encoder Already Open";
-				m_errCode = 257;
+				m_errCode = PelnoVoEncoderErrorCode.E_ALREADYOPEN;
 				return( false );
 			}
 		}
 		else
 		{
 			m_errMessage = "Encoder SDK Failed to Initialise";
-			m_errCode = 6;
+			m_errCode = PelnoVoEncoderErrorCode.E_INITFAILED;
 			return( false );
 		}
 	}
@@ -826,7 +826,7 @@ class PelnoVoDVR
 		else
 		{
 			m_errMessage = "Not Open";
-			m_errCode = 256;
+			m_errCode = PelnoVoEncoderErrorCode.E_NOTOPEN;
 		}
 	}
 
@@ -878,7 +878,7 @@ class PelnoVoDVR
 			if( ib_isFileRecording )
 			{
 				m_errMessage = "Record Already Active";
-				m_errCode = 513;
+				m_errCode = PelnoVoEncoderErrorCode.E_ALREADYRECORDING;
 				return( false );
 			}
 			
@@ -902,7 +902,7 @@ class PelnoVoDVR
 			if( sResponse != "CINSP: RECORD ok" )
 			{
 				m_errMessage = sResponse;
-				m_errCode = 512;
+				m_errCode = PelnoVoEncoderErrorCode.E_RECORD_FAILED;
 				return( false );
 			}
 			
@@ -916,7 +916,7 @@ class PelnoVoDVR
 		else
 		{
 			m_errMessage = "Not Open";
-			m_errCode = 256;
+			m_errCode = PelnoVoEncoderErrorCode.E_NOTOPEN;
 			return( false );
 		}
 	}
@@ -930,7 +930,7 @@ class PelnoVoDVR
 			if( ib_isFileRecording )
 			{
 				m_errMessage = "Record Already Active";
-				m_errCode = 513;
+				m_errCode = PelnoVoEncoderErrorCode.E_ALREADYRECORDING;
 				return( false );
 			}
 			
@@ -956,7 +956,7 @@ class PelnoVoDVR
 			{
 				// Error Opening
 				m_errMessage = sResponse;
-				m_errCode = 512;
+				m_errCode = PelnoVoEncoderErrorCode.E_RECORD_FAILED;
 				return( false );
 			}
 			
@@ -969,7 +969,7 @@ class PelnoVoDVR
 		else
 		{
 			m_errMessage = "Not Open";
-			m_errCode = 256;
+			m_errCode = PelnoVoEncoderErrorCode.E_NOTOPEN;
 			return( false );
 		}
 	}
@@ -981,7 +981,7 @@ class PelnoVoDVR
 		if( ib_isFileRecording )
 			{
 			m_errMessage = "Record Already Active";
-			m_errCode = 513;
+			m_errCode = PelnoVoEncoderErrorCode.E_ALREADYRECORDING;
 			return( false );
 		}
 
@@ -1007,7 +1007,7 @@ class PelnoVoDVR
 			{
 			// Error Opening
 			m_errMessage = sResponse;
-			m_errCode = 512;
+			m_errCode = PelnoVoEncoderErrorCode.E_RECORD_FAILED;
 			return( false );
 			}
 
@@ -1020,7 +1020,7 @@ class PelnoVoDVR
 	else
 		{
 		m_errMessage = "Not Open";
-		m_errCode = 256;
+		m_errCode = PelnoVoEncoderErrorCode.E_NOTOPEN;
 		return( false );
 		}
 	}
@@ -1030,7 +1030,7 @@ class PelnoVoDVR
 	public override bool Pause()
 	{
 		m_errMessage = "Not Supported";
-		m_errCode = 4096;
+		m_errCode = PelnoVoEncoderErrorCode.E_UNSUPPORTED;
 		return( false );
 	}
 
@@ -1059,14 +1059,14 @@ class PelnoVoDVR
 			else
 			{
 				m_errMessage = "Not Recording";
-				m_errCode = 514;
+				m_errCode = PelnoVoEncoderErrorCode.E_NOTRECORDING;
 				return( false );
 			}
 		}
 		else
 		{
 			m_errMessage = "Not Open";
-			m_errCode = 256;
+			m_errCode = PelnoVoEncoderErrorCode.E_NOTOPEN;
 			return( false );
 		}
 
@@ -1174,7 +1174,7 @@ class PelnoVoDVR
 		else
 		{
 			m_errMessage = "Not Open";
-			m_errCode = 256;
+			m_errCode = PelnoVoEncoderErrorCode.E_NOTOPEN;
 			return( false );
 		}
 	}
@@ -1271,7 +1271,7 @@ class PelnoVoDVR
 		else
 			{
 			m_errMessage = "Not Open";
-			m_errCode = 256;
+			m_errCode = PelnoVoEncoderErrorCode.E_NOTOPEN;
 			return( false );
 			}
 	}
@@ -1318,7 +1318,7 @@ class PelnoVoDVR
 			if( ib_isClipRecording )
 			{
 				m_errMessage = "Record Already Active";
-				m_errCode = 513;
+				m_errCode = PelnoVoEncoderErrorCode.E_ALREADYRECORDING;
 				return( false );
 			}
 			
@@ -1347,7 +1347,7 @@ class PelnoVoDVR
 			{
 				// Error Opening
 				m_errMessage = sResponse;
-				m_errCode = 512;
+				m_errCode = PelnoVoEncoderErrorCode.E_RECORD_FAILED;
 				return( false );
 			}
 			
@@ -1363,7 +1363,7 @@ class PelnoVoDVR
 		else
 		{
 			m_errMessage = "Not Open";
-			m_errCode = 256;
+			m_errCode = PelnoVoEncoderErrorCode.E_NOTOPEN;
 			return( false );
 		}
 	}
@@ -1379,7 +1379,7 @@ class PelnoVoDVR
 			if( ib_isClipRecording )
 			{
 				m_errMessage = "Record Already Active";
-				m_errCode = 513;
+				m_errCode = PelnoVoEncoderErrorCode.E_ALREADYRECORDING;
 				return( false );
 			}
 			
@@ -1431,14 +1431,14 @@ class PelnoVoDVR
 			{
 				ib_isClipRecording = false;
 				m_errMessage = sResponse;
-				m_errCode = 512;
+				m_errCode = PelnoVoEncoderErrorCode.E_RECORD_FAILED;
 				return( false );
 			}
 		}
 		else
 		{
 			m_errMessage = "Not Open";
-			m_errCode = 256;
+			m_errCode = PelnoVoEncoderErrorCode.E_NOTOPEN;
 			return( false );
 		}
 	}
@@ -1451,7 +1451,7 @@ class PelnoVoDVR
 		if( ib_isClipRecording )
 			{
 			m_errMessage = "Record Already Active";
-			m_errCode = 513;
+			m_errCode = PelnoVoEncoderErrorCode.E_ALREADYRECORDING;
 			return( false );
 		}
 
@@ -1490,7 +1490,7 @@ class PelnoVoDVR
 			{
 			// Error Opening
 			m_errMessage = sResponse;
-			m_errCode = 512;
+			m_errCode = PelnoVoEncoderErrorCode.E_RECORD_FAILED;
 			return( false );
 			}
 
@@ -1506,7 +1506,7 @@ class PelnoVoDVR
 	else
 		{
 		m_errMessage = "Not Open";
-		m_errCode = 256;
+		m_errCode = PelnoVoEncoderErrorCode.E_NOTOPEN;
 		return( false );
 		}
 	}
@@ -1529,14 +1529,14 @@ class PelnoVoDVR
 		else
 			{
 			m_errMessage = "Not Recording";
-			m_errCode = 514;
+			m_errCode = PelnoVoEncoderErrorCode.E_NOTRECORDING;
 			return( false );
 			}
 		}
 	else
 		{
 		m_errMessage = "Not Open";
-		m_errCode = 256;
+		m_errCode = PelnoVoEncoderErrorCode.E_NOTOPEN;
 		return( false );
 		}
 	}
@@ -1563,13 +1563,13 @@ class PelnoVoDVR
 		else if( m_blackboxEncoderHandle != 0 )
 		{
 			m_errMessage = "BlackBox Already Open";
-			m_errCode = 257;
+			m_errCode = PelnoVoEncoderErrorCode.E_ALREADYOPEN;
 			return( false );
 		}
 		else
 		{
 			m_errMessage = "Unsupported";
-			m_errCode = 4096;
+			m_errCode = PelnoVoEncoderErrorCode.E_UNSUPPORTED;
 			return( false );
 		}
 	}
@@ -1582,7 +1582,7 @@ class PelnoVoDVR
 			if( ib_isBlackboxRecording )
 			{
 				m_errMessage = "BlackBox Already Active";
-				m_errCode = 513;
+				m_errCode = PelnoVoEncoderErrorCode.E_ALREADYRECORDING;
 				return( false );
 			}
 
@@ -1594,7 +1594,7 @@ class PelnoVoDVR
 			if( !sResponse.StartsWith( "CINSP: BBSTART ok", StringComparison.Ordinal ))
 			{
 				m_errMessage = sResponse;
-				m_errCode = 512;
+				m_errCode = PelnoVoEncoderErrorCode.E_RECORD_FAILED;
 				return( false );
 			}
 			
@@ -1610,7 +1610,7 @@ class PelnoVoDVR
 		else
 		{
 			m_errMessage = "Not Open";
-			m_errCode = 256;
+			m_errCode = PelnoVoEncoderErrorCode.E_NOTOPEN;
 			return( false );
 		}
 	}
@@ -1623,7 +1623,7 @@ class PelnoVoDVR
 			if( ! ib_isBlackboxRecording )
 			{
 				m_errMessage = "Not Recording";
-				m_errCode = 514;
+				m_errCode = PelnoVoEncoderErrorCode.E_NOTRECORDING;
 				return( false );
 			}
 
@@ -1635,7 +1635,7 @@ class PelnoVoDVR
 			if( !sResponse.StartsWith( "CINSP: BBSTOP ok", StringComparison.Ordinal ))
 			{
 				m_errMessage = sResponse;
-				m_errCode = 65535;
+				m_errCode = PelnoVoEncoderErrorCode.E_UNKNOWN;
 				return( false );
 			}
 			
@@ -1649,7 +1649,7 @@ class PelnoVoDVR
 		else
 		{
 			m_errMessage = "Not Open";
-			m_errCode = 256;
+			m_errCode = PelnoVoEncoderErrorCode.E_NOTOPEN;
 			return( false );
 		}
 	}

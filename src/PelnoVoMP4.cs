@@ -458,7 +458,7 @@ namespace PelnoVo
                 }
             }
             m_errMessage    = "Encoder Init Failed";
-            m_errCode       = 6;
+            m_errCode       = PelnoVoEncoderErrorCode.E_INITFAILED;
             m_status        = "INIT ERR";
             return false;
 
@@ -507,14 +507,14 @@ namespace PelnoVo
                 else
                 {
                     m_errMessage = "Record Failed";
-                    m_errCode = 512;
+                    m_errCode = PelnoVoEncoderErrorCode.E_RECORD_FAILED;
                     return false;
                 }
             }
             else
             {
                 m_errMessage = "Not Open";
-                m_errCode = 256;
+                m_errCode = PelnoVoEncoderErrorCode.E_NOTOPEN;
                 return false;
             }
         }
@@ -545,14 +545,14 @@ namespace PelnoVo
                 else
                 {
                     m_errMessage = "Record Failed";
-                    m_errCode = 512;
+                    m_errCode = PelnoVoEncoderErrorCode.E_RECORD_FAILED;
                     return false;
                 }
             }
             else
             {
                 m_errMessage = "Not Open";
-                m_errCode = 256;
+                m_errCode = PelnoVoEncoderErrorCode.E_NOTOPEN;
                 return false;
             }
         }
@@ -579,14 +579,14 @@ namespace PelnoVo
                 else
                 {
                     m_errMessage = "Record Failed";
-                    m_errCode = 512;
+                    m_errCode = PelnoVoEncoderErrorCode.E_RECORD_FAILED;
                     return false;
                 }
             }
             else
             {
                 m_errMessage = "Not Open";
-                m_errCode = 256;
+                m_errCode = PelnoVoEncoderErrorCode.E_NOTOPEN;
                 return false;
             }
 
@@ -599,7 +599,7 @@ namespace PelnoVo
         public override bool Pause()
         {
             m_errMessage    = "Not Supported";
-            m_errCode       = 4096;
+            m_errCode       = PelnoVoEncoderErrorCode.E_UNSUPPORTED;
             return false;
         }
         /** @brief Stop an ongoing recording, whether the start was scheduled, or unscheduled.
@@ -623,14 +623,14 @@ namespace PelnoVo
                 else
                 {
                     m_errMessage = "Not Recording";
-                    m_errCode = 514;
+                    m_errCode = PelnoVoEncoderErrorCode.E_NOTRECORDING;
                     return false;
                 }
             }
             else
             {
                 m_errMessage = "Not Open";
-                m_errCode = 256;
+                m_errCode = PelnoVoEncoderErrorCode.E_NOTOPEN;
                 return false;
             }
         }
@@ -689,7 +689,7 @@ namespace PelnoVo
             else
             {
                 m_errMessage =  "Not Open";
-                m_errCode = 256;
+                m_errCode = PelnoVoEncoderErrorCode.E_NOTOPEN;
                 return false;
             }
         }
@@ -745,7 +745,7 @@ namespace PelnoVo
             else
             {
                 m_errMessage = "Not Open";
-                m_errCode = 256;
+                m_errCode = PelnoVoEncoderErrorCode.E_NOTOPEN;
                 return false;
             }
         }
@@ -791,7 +791,7 @@ namespace PelnoVo
                     if (m_encoderHandle == 0)
                     {
                         m_errMessage = "ENC NOT OPEN";
-                        m_errCode = 256;
+                        m_errCode = PelnoVoEncoderErrorCode.E_NOTOPEN;
                         return false;
                     }
                     m_clipEncoderHandle = m_encoderHandle;
@@ -801,7 +801,7 @@ namespace PelnoVo
                 }
             }
             m_errMessage = "Encoder Init Failed";
-            m_errCode = 256;
+            m_errCode = PelnoVoEncoderErrorCode.E_NOTOPEN;
             return false;
         }
         /** @brief Closes the second encoder connection for clip recordings.
@@ -822,7 +822,7 @@ namespace PelnoVo
                 }
                 else
                 {
-                    m_errCode = 256;
+                    m_errCode = PelnoVoEncoderErrorCode.E_NOTOPEN;
                     m_errMessage = "Not Open";
                     return false;
                 }
@@ -839,7 +839,7 @@ namespace PelnoVo
                 }
                 else
                 {
-                    m_errCode = 256;
+                    m_errCode = PelnoVoEncoderErrorCode.E_NOTOPEN;
                     m_errMessage = "Not Open";
                     return false;
                 }
@@ -897,14 +897,14 @@ namespace PelnoVo
                     else
                     {
                         m_errMessage = "Record Failed";
-                        m_errCode = 512;
+                        m_errCode = PelnoVoEncoderErrorCode.E_RECORD_FAILED;
                         ib_isClipRecording = false;
                         return false;
                     }
                 }
                 else
                 {
-                    m_errCode = 256;
+                    m_errCode = PelnoVoEncoderErrorCode.E_NOTOPEN;
                     m_errMessage = "Not Open";
                     return false;
                 }
@@ -933,14 +933,14 @@ namespace PelnoVo
                     else
                     {
                         m_errMessage = "Record Failed";
-                        m_errCode = 512;
+                        m_errCode = PelnoVoEncoderErrorCode.E_RECORD_FAILED;
                         ib_isClipRecording = false;
                         return false;
                     }
                 }
                 else
                 {
-                    m_errCode = 256;
+                    m_errCode = PelnoVoEncoderErrorCode.E_NOTOPEN;
                     m_errMessage = "Not Open";
                     return false;
                 }
@@ -966,7 +966,7 @@ namespace PelnoVo
                 }
                 else
                 {
-                    m_errCode = 256;
+                    m_errCode = PelnoVoEncoderErrorCode.E_NOTOPEN;
                     m_errMessage = "Not Open";
                     return false;
                 }
@@ -983,7 +983,7 @@ namespace PelnoVo
                 }
                 else
                 {
-                    m_errCode = 256;
+                    m_errCode = PelnoVoEncoderErrorCode.E_NOTOPEN;
                     m_errMessage = "Not Open";
                     return false;
                 }
@@ -991,25 +991,25 @@ namespace PelnoVo
         }
         public override bool BlackBoxOpen()
         {
-            m_errCode       = 4096;
+            m_errCode       = PelnoVoEncoderErrorCode.E_UNSUPPORTED;
             m_errMessage    = "Unsupported";
             return (false);
         }
         public override bool BlackBoxRecord()
         {
-            m_errCode       = 4096;
+            m_errCode       = PelnoVoEncoderErrorCode.E_UNSUPPORTED;
             m_errMessage    = "Unsupported";
             return (false);
         }
         public override bool BlackBoxStop()
         {
-            m_errCode       = 4096;
+            m_errCode       = PelnoVoEncoderErrorCode.E_UNSUPPORTED;
             m_errMessage    = "Unsupported";
             return (false);
         }
         public override bool BlackBoxClose()
         {
-            m_errCode       = 4096;
+            m_errCode       = PelnoVoEncoderErrorCode.E_UNSUPPORTED;
             m_errMessage    = "Unsupported";
             return (false);
         }

@@ -15,7 +15,7 @@ namespace PelnoVo
 		private PelnoVoVTXT ix_sdk;
 		// internal instance of the emulated native overlay manager window.
 		private overlayManager iw_OverlayManager;
-		private int il_msgID=0x400;
+		private int il_msgID=WINPROC.WM_USER;
 		
 		// internal variables
 		// flag variables
