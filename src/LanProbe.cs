@@ -336,11 +336,11 @@ namespace PelnoVo
             {
                 DateTime now = DateTime.Now;
                 now.ToFileTime();
-                m_clipTimecode = ((DateTime.Now.ToFileTimeUtc() - c_UnixTimeOffset) / 10000000.0) - m_clipStartTime;
+                m_clipTimecode = ((DateTime.Now.ToFileTimeUtc() - c_UnixTimeOffset) / (double)c_FileTimeMultipler) - m_clipStartTime;
                 return m_clipTimecode;
             }
             set
-            { m_clipStartTime = (int)((DateTime.Now.ToFileTimeUtc() - c_UnixTimeOffset) / 10000000.0 - value); }
+            { m_clipStartTime = (int)((DateTime.Now.ToFileTimeUtc() - c_UnixTimeOffset) / (double)c_FileTimeMultipler - value); }
         }
         public virtual int clipNumber
         {

@@ -1353,7 +1353,7 @@ class PelnoVoDVR
 			
 			// SUCCESS
 			ib_isClipRecording = true;
-			m_clipStartTime = (int)((DateTime.Now.ToFileTimeUtc() - c_UnixTimeOffset)/10000000L); 
+			m_clipStartTime = (int)((DateTime.Now.ToFileTimeUtc() - c_UnixTimeOffset)/c_FileTimeMultipler); 
 			m_clipName = sClipName;
 			m_errCode = 0;
 			m_errMessage = sResponse;
@@ -1421,7 +1421,7 @@ class PelnoVoDVR
 				// SUCCESS
 				ib_isClipRecording = true;
 				m_clipStartTime = (int)((DateTime.Now.ToFileTimeUtc() - 
-							c_UnixTimeOffset)/10000000L); 
+							c_UnixTimeOffset)/c_FileTimeMultipler); 
 				m_clipName = sClipName;
 				m_errMessage = "OK";
 				m_errCode = 0;
@@ -1496,7 +1496,7 @@ class PelnoVoDVR
 
 		// SUCCESS
 		ib_isClipRecording = true;
-		m_clipStartTime = (int)((DateTime.Now.ToFileTimeUtc() - c_UnixTimeOffset)/10000000L); 
+		m_clipStartTime = (int)((DateTime.Now.ToFileTimeUtc() - c_UnixTimeOffset)/c_FileTimeMultipler); 
 		m_clipName = sClipName;
 		m_errMessage = "OK";
 		m_errCode = 0;
@@ -1601,7 +1601,7 @@ class PelnoVoDVR
 			// SUCCESS
 			// we will irresponsibly make assumptions here
 			ib_isBlackboxRecording = true;
-			m_bbStartTime = (int)(( DateTime.Now.ToFileTimeUtc() - c_UnixTimeOffset)/10000000L); 
+			m_bbStartTime = (int)(( DateTime.Now.ToFileTimeUtc() - c_UnixTimeOffset)/c_FileTimeMultipler); 
 			m_bbName = sResponse.Substring(17);
 			m_errCode = 0;
 			m_errMessage = sResponse;

@@ -375,7 +375,7 @@ namespace PelnoVo
                 q_clipNameBuffer2       = new StringBuilder(512);
 
                 mp4api_clip_GetFileInfo(m_clipEncoderHandle, q_clipNameBuffer2, ref m_clipStartTime, ref q_discard2, ref q_discard2, ref q_discard2, ref q_discard2);
-                m_clipTimecode          = (System.DateTime.Now.ToFileTimeUtc() - c_UnixTimeOffset) / (Double)(1e7) - m_clipStartTime;
+                m_clipTimecode          = (System.DateTime.Now.ToFileTimeUtc() - c_UnixTimeOffset) / (double)c_FileTimeMultipler - m_clipStartTime;
                 m_clipName              = q_clipNameBuffer2.ToString();
                 return m_clipName;
             }
@@ -400,7 +400,7 @@ namespace PelnoVo
                     q_now.ToFileTime();
                     q_clipNameBuffer        = new StringBuilder (256);
                     mp4api_encoder_GetFileInfo(m_clipEncoderHandle, q_clipNameBuffer, ref m_clipStartTime);
-                    m_clipTimecode          = (System.DateTime.Now.ToFileTimeUtc() - c_UnixTimeOffset) / 10000000.0 - m_clipStartTime;
+                    m_clipTimecode          = (System.DateTime.Now.ToFileTimeUtc() - c_UnixTimeOffset) / (double)c_FileTimeMultipler - m_clipStartTime;
                     m_clipName              = q_clipNameBuffer.ToString();
                     return m_clipTimecode;
                 }
@@ -409,7 +409,7 @@ namespace PelnoVo
                 q_now.ToFileTime();
                 q_clipNameBuffer2       = new StringBuilder (512);
                 mp4api_clip_GetFileInfo(m_clipEncoderHandle, q_clipNameBuffer2, ref m_clipStartTime, ref q_discard, ref q_discard, ref q_discard, ref q_discard);
-                m_clipTimecode          = (System.DateTime.Now.ToFileTimeUtc() - c_UnixTimeOffset) / 10000000.0 - m_clipStartTime;
+                m_clipTimecode          = (System.DateTime.Now.ToFileTimeUtc() - c_UnixTimeOffset) / (double)c_FileTimeMultipler - m_clipStartTime;
                 m_clipName              = q_clipNameBuffer2.ToString();
                 return m_clipTimecode;
             }
