@@ -244,12 +244,12 @@ namespace PelnoVo
         {
             get
             {
-                long newHandle;
+                long queryTime;
                 DateTime now = DateTime.Now;
-                newHandle = now.ToFileTime() / c_FileTimeMultipler;
-                if (newHandle > m_recLastQueryTime)
+                queryTime = now.ToFileTime() / c_FileTimeMultipler;
+                if (queryTime > m_recLastQueryTime)
                 {
-                    m_recLastQueryTime = newHandle;
+                    m_recLastQueryTime = queryTime;
                     if (m_fileStartTime == 0)
                         m_fileStartTime = (int)((DateTime.Now.ToFileTimeUtc() - c_UnixTimeOffset) / c_FileTimeMultipler);
                 }
@@ -293,12 +293,12 @@ namespace PelnoVo
             // in seconds
             get
             {
-                long newHandle;
+                long queryTime;
                 DateTime now = DateTime.Now;
-                newHandle = now.ToFileTime() / c_FileTimeMultipler;
-                if (newHandle > m_bbLastQueryTime)
+                queryTime = now.ToFileTime() / c_FileTimeMultipler;
+                if (queryTime > m_bbLastQueryTime)
                 {
-                    m_bbLastQueryTime = newHandle;
+                    m_bbLastQueryTime = queryTime;
                     if (m_bbStartTime == 0)
                         m_bbStartTime = (int)((DateTime.Now.ToFileTimeUtc() - c_UnixTimeOffset) / c_FileTimeMultipler);
                 }

@@ -251,14 +251,14 @@ class PelnoVoDVR
 	//--------------------------------------------------------
 	private string SendMediaNETex_DLL( string szCommand, int timeOutMilliSeconds )
 	{
-		StringBuilder	szRresponse;
+		StringBuilder	szResponse;
 		string			szResult;
 
-		szRresponse = new StringBuilder(4096);
+		szResponse = new StringBuilder(4096);
 		if( m_encoderHandle != 0 )
 		{
-			mnapi_send_udpcmdEx( m_encoderIP, m_encoderCmd, szCommand, timeOutMilliSeconds, szRresponse );
-			szResult =  szRresponse.ToString();
+			mnapi_send_udpcmdEx( m_encoderIP, m_encoderCmd, szCommand, timeOutMilliSeconds, szResponse );
+			szResult =  szResponse.ToString();
 			szResult = szResult.TrimEnd(new Char[]{'\r','\n'});
 			return szResult;
 		}
@@ -270,7 +270,7 @@ class PelnoVoDVR
 	{
 		Byte[]			 inputBuffer;
 		Byte[]			 receiveBytes;
-		IPEndPoint		 Source;
+		IPEndPoint		 Destination;
 		IPEndPoint		 Sender;
 		UdpClient		 UDPClient;
 		IPHostEntry		 ipHostEntry;
@@ -281,19 +281,19 @@ class PelnoVoDVR
 		{
 			inputBuffer = System.Text.Encoding.ASCII.GetBytes( szCommand );
 
-			Source = new IPEndPoint ( IPAddress.Any, 0 );
+			Destination = new IPEndPoint ( IPAddress.Any, 0 );
 			Sender = new IPEndPoint(IPAddress.Any, 0);
 
 			ipHostEntry = Dns.GetHostEntry(m_encoderIP);
 			ipAddress   = ipHostEntry.AddressList[0];
-			Source = new IPEndPoint( ipAddress, m_encoderCmd );
+			Destination = new IPEndPoint( ipAddress, m_encoderCmd );
 
 			UDPClient = new UdpClient(AddressFamily.InterNetwork);
 			UDPClient.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, timeOutMilliSeconds); // timeout the recieve after the given time
 
 			try
 			{
-				UDPClient.Connect( Source );
+				UDPClient.Connect( Destination );
 				UDPClient.Send( inputBuffer, inputBuffer.Length );
 				receiveBytes = UDPClient.Receive(ref Sender);
 			}

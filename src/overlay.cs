@@ -1127,7 +1127,7 @@ namespace PelnoVo
 			fName = PelnoVoTools.dirname (this.m_currentFilename) + "/" + filename;
 			string str;
 			string fileLine;
-			bool isSkiLine;
+			bool isSkipLine;
 			bool injustify;
 			System.IO.StreamWriter sW;
 			int ln;
@@ -1141,7 +1141,7 @@ namespace PelnoVo
 				{
 					fileLine = "";
 					str = a_lines[ln].Text;
-					isSkiLine = true;
+					isSkipLine = true;
 					injustify = false;
 					for (i=0; i < a_maxWidth; i++)
 					{
@@ -1150,12 +1150,12 @@ namespace PelnoVo
 						else
 						{
 							if (str[i] != ' ') injustify = true;
-							isSkiLine = false;
+							isSkipLine = false;
 							fileLine+= str[i];
 						}
 					}
 					// if skipline, set skip char, ignore further processing.
-					if (isSkiLine)
+					if (isSkipLine)
 					{
 						fileLine = ((char)2).ToString ();
 					} // skip line

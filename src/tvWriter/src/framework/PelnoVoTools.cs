@@ -121,8 +121,8 @@ namespace PelnoVo
             {
                 return false;
             }
-            FileInfo[] waveFiles = path.GetFiles(a_filter);
-            foreach (FileInfo file in waveFiles)
+            FileInfo[] files = path.GetFiles(a_filter);
+            foreach (FileInfo file in files)
             {
                 box.Items.Add(file.Name);
             }
