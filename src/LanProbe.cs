@@ -334,8 +334,6 @@ namespace PelnoVo
             // in seconds
             get
             {
-                DateTime now = DateTime.Now;
-                now.ToFileTime();
                 m_clipTimecode = ((DateTime.Now.ToFileTimeUtc() - c_UnixTimeOffset) / (double)c_FileTimeMultipler) - m_clipStartTime;
                 return m_clipTimecode;
             }

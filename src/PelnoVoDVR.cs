@@ -219,8 +219,7 @@ class PelnoVoDVR
 	{
 		get
 		{
-			string sResult = "1.0";
-			return sResult;
+			return "1.0";
 		}
 	}
 
@@ -281,7 +280,6 @@ class PelnoVoDVR
 		{
 			inputBuffer = System.Text.Encoding.ASCII.GetBytes( szCommand );
 
-			Destination = new IPEndPoint ( IPAddress.Any, 0 );
 			Sender = new IPEndPoint(IPAddress.Any, 0);
 
 			ipHostEntry = Dns.GetHostEntry(m_encoderIP);
@@ -299,8 +297,7 @@ class PelnoVoDVR
 			}
 			catch
 			{
-				szResult = "";
-				return szResult;
+				return "";
 			}
 
 			szResult = System.Text.Encoding.ASCII.GetString( receiveBytes );
@@ -512,11 +509,9 @@ class PelnoVoDVR
 	//========================================================
 	public override int previewRedraw( int wHnd )
 	{
-		int winHandle = wHnd;
-
 		m_w1Hnd = 0;
 		previewHwnd = wHnd;
-		return( winHandle );
+		return( wHnd );
 	}
 
 	//========================================================
@@ -684,8 +679,6 @@ class PelnoVoDVR
 							}
 							else if( !_isDVR_remote(false))
 							{
-								m_errMessage = "Encoder OffLine";
-								m_errCode = 0;
 								m_errMessage = "Encoder OffLine";
 								m_errCode = PelnoVoEncoderErrorCode.E_CONNECT;
 							}
@@ -893,7 +886,6 @@ class PelnoVoDVR
 				+ "store_path=\"" + PelnoVoTools.local2remoteFileName(
 						m_localBasePath, m_remoteBasePath, sFilePath ) + "\" "
 				+ "store_prefix=\"" + sFilePrfx + "\"";
-				;
 			sResponse = SendMediaNET( sCommand );
 			
 			// Record
@@ -908,7 +900,6 @@ class PelnoVoDVR
 			
 			// SUCCESS
 			ib_isFileRecording = true;
-			m_errCode = 0;
 			m_errMessage = sResponse;
 			m_errCode = 0;
 			return( true );
@@ -997,7 +988,6 @@ class PelnoVoDVR
 			+ "store_path=\"" + PelnoVoTools.local2remoteFileName(
 					m_localBasePath, m_remoteBasePath, sFilePath ) + "\" "
 			+ "store_prefix=\"" + sFilePrfx + "\"";
-			;
 		sResponse = SendMediaNET( sCommand );
 
 		// Record
@@ -1144,10 +1134,8 @@ class PelnoVoDVR
 							{
 								File.Delete( sFilename );
 							}
-							catch( Exception x )
+							catch( Exception )
 							{
-								x.Message.ToString();
-								x.ToString();
 							}
 						}
 					}
@@ -1240,10 +1228,8 @@ class PelnoVoDVR
 							{
 							File.Delete( sFilename );
 							}
-						catch ( Exception x )
+						catch ( Exception )
 							{
-							x.ToString();
-							x.Message.ToString();
 							}
 						}
 					}
@@ -1355,7 +1341,6 @@ class PelnoVoDVR
 			ib_isClipRecording = true;
 			m_clipStartTime = (int)((DateTime.Now.ToFileTimeUtc() - c_UnixTimeOffset)/c_FileTimeMultipler); 
 			m_clipName = sClipName;
-			m_errCode = 0;
 			m_errMessage = sResponse;
 			m_errCode = 0;
 			return( true );

@@ -203,8 +203,7 @@ namespace PelnoVo
         {
             get
             {
-                string      result = mp4api_version();
-                return result;
+                return mp4api_version();
             }
         }
         /** Shutdown the Axxon MP4 SDK interface
@@ -366,17 +365,12 @@ namespace PelnoVo
                     m_clipName              = q_clipNameBuffer.ToString();
                     return m_clipName;
                 }
-                int             q_discard2;
-                StringBuilder   q_clipNameBuffer2;
-                DateTime        q_now;
-                q_discard2              = 0;
-                q_now                   = System.DateTime.Now;
-                q_now.ToFileTime();
-                q_clipNameBuffer2       = new StringBuilder(512);
+                q_discard               = 0;
+                q_clipNameBuffer        = new StringBuilder(512);
 
-                mp4api_clip_GetFileInfo(m_clipEncoderHandle, q_clipNameBuffer2, ref m_clipStartTime, ref q_discard2, ref q_discard2, ref q_discard2, ref q_discard2);
+                mp4api_clip_GetFileInfo(m_clipEncoderHandle, q_clipNameBuffer, ref m_clipStartTime, ref q_discard, ref q_discard, ref q_discard, ref q_discard);
                 m_clipTimecode          = (System.DateTime.Now.ToFileTimeUtc() - c_UnixTimeOffset) / (double)c_FileTimeMultipler - m_clipStartTime;
-                m_clipName              = q_clipNameBuffer2.ToString();
+                m_clipName              = q_clipNameBuffer.ToString();
                 return m_clipName;
             }
         }
@@ -391,13 +385,9 @@ namespace PelnoVo
             {
                 StringBuilder   q_clipNameBuffer;
                 int             q_discard;
-                System.DateTime q_now;
-                StringBuilder   q_clipNameBuffer2;
 
                 if (!ib_useClipSDK)
                 {
-                    q_now                   = System.DateTime.Now;
-                    q_now.ToFileTime();
                     q_clipNameBuffer        = new StringBuilder (256);
                     mp4api_encoder_GetFileInfo(m_clipEncoderHandle, q_clipNameBuffer, ref m_clipStartTime);
                     m_clipTimecode          = (System.DateTime.Now.ToFileTimeUtc() - c_UnixTimeOffset) / (double)c_FileTimeMultipler - m_clipStartTime;
@@ -405,12 +395,10 @@ namespace PelnoVo
                     return m_clipTimecode;
                 }
                 q_discard = 0;
-                q_now                   = System.DateTime.Now;
-                q_now.ToFileTime();
-                q_clipNameBuffer2       = new StringBuilder (512);
-                mp4api_clip_GetFileInfo(m_clipEncoderHandle, q_clipNameBuffer2, ref m_clipStartTime, ref q_discard, ref q_discard, ref q_discard, ref q_discard);
+                q_clipNameBuffer        = new StringBuilder (512);
+                mp4api_clip_GetFileInfo(m_clipEncoderHandle, q_clipNameBuffer, ref m_clipStartTime, ref q_discard, ref q_discard, ref q_discard, ref q_discard);
                 m_clipTimecode          = (System.DateTime.Now.ToFileTimeUtc() - c_UnixTimeOffset) / (double)c_FileTimeMultipler - m_clipStartTime;
-                m_clipName              = q_clipNameBuffer2.ToString();
+                m_clipName              = q_clipNameBuffer.ToString();
                 return m_clipTimecode;
             }
         }
@@ -642,8 +630,6 @@ namespace PelnoVo
          */
         public override bool Still(string a_filename)
         {
-            string q_fileName;
-
             if (m_encoderHandle != 0)
             {
                 StillRequest(a_filename);
@@ -658,10 +644,9 @@ namespace PelnoVo
                     }
                     System.Threading.Thread.Sleep(40);
                 }
-                q_fileName          = a_filename;
                 m_errMessage        = "OK";
                 m_errCode           = 0;
-                return StillSave(q_fileName);
+                return StillSave(a_filename);
             }
             else
             {
@@ -722,10 +707,9 @@ namespace PelnoVo
                 }
                 catch {}
                 mp4api_image_SaveStill(m_encoderHandle, q_tmpFilename);
-                q_fullsize = Image.FromFile(q_tmpFilename) as Image;
+                q_fullsize = Image.FromFile(q_tmpFilename);
                 q_fullsize.Save(a_filename, ImageFormat.Jpeg);
                 q_fullsize.Dispose();
-                q_fullsize = null;
                 q_fullsize = null;
                 m_stillName = a_filename;
                 m_stillNumber++;

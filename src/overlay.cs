@@ -758,7 +758,7 @@ namespace PelnoVo
 		/// </summary>		
 		public string labelAlign
 		{
-			get {return (string)m_labelAlign; }
+			get {return m_labelAlign; }
 			set {m_labelAlign=value; }
 		}
 		
@@ -768,7 +768,7 @@ namespace PelnoVo
 		/// </summary>		
 		public string labelText
 		{
-			get {return (string)m_label; }
+			get {return m_label; }
 			set {m_label= value; }
 		}
 
@@ -777,7 +777,7 @@ namespace PelnoVo
 		/// </summary>
 		public bool eventEnable
 		{
-			get {return (bool)m_eventEnable; }
+			get {return m_eventEnable; }
 			set {m_eventEnable=value; }
 		}
 
@@ -786,7 +786,7 @@ namespace PelnoVo
 		/// </summary>		
 		public string eventAlign
 		{
-			get {return (string)m_eventAlign; }
+			get {return m_eventAlign; }
 			set {m_eventAlign=value; }
 		}
 
@@ -795,7 +795,7 @@ namespace PelnoVo
 		/// </summary>		
 		public int eventX
 		{
-			get {return (int)m_eventX; }
+			get {return m_eventX; }
 			set {m_eventX=value; }
 		}
 
@@ -815,7 +815,7 @@ namespace PelnoVo
 		/// </summary>		
 		public string eventText
 		{
-			get {return (string)m_event; }
+			get {return m_event; }
 			set
 			{
 				m_event= value;
@@ -841,7 +841,7 @@ namespace PelnoVo
 		/// </summary>		
 		public string commentAlign
 		{
-			get {return (string)m_commentAlign; }
+			get {return m_commentAlign; }
 			set {m_commentAlign=value; }
 		}
 
@@ -851,7 +851,7 @@ namespace PelnoVo
 		/// </summary>		
 		public int commentX
 		{
-			get {return (int)m_commentX; }
+			get {return m_commentX; }
 			set {m_commentX=value; }
 		}
 
@@ -881,7 +881,7 @@ namespace PelnoVo
 		/// </summary>		
 		public string commentText
 		{
-			get{ return (string)m_comment; }
+			get{ return m_comment; }
 			set
 			{
 				m_comment = 

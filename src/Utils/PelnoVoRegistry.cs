@@ -212,46 +212,22 @@ namespace PelnoVo
         // string overload allows you to pass a string
         public static ulong getDWORD(PELNOVO_REGKEY regKey, string a_keyPath, string a_keyName, long a_default)
         {
-            ulong returnValue;
-       
-            string tempVal =   getString(regKey, a_keyPath, a_keyName, a_default.ToString());
-
-            returnValue = Convert.ToUInt32(tempVal);
-
-            return returnValue;
+            return Convert.ToUInt32(getString(regKey, a_keyPath, a_keyName, a_default.ToString()));
         }
 
         public static ulong getDWORD(string regKey, string a_keyPath, string a_keyName, long a_default)
         {
-            ulong returnValue;
-       
-            string tempVal =   getString(regKey, a_keyPath, a_keyName, a_default.ToString());
-
-            returnValue = Convert.ToUInt32(tempVal);
-
-            return returnValue;
+            return Convert.ToUInt32(getString(regKey, a_keyPath, a_keyName, a_default.ToString()));
         }
 
         public static ulong getDWORD(PELNOVO_REGKEY regKey, string a_keyPath, string a_keyName)
         {
-            ulong returnValue;
-
-            string tempVal = getString(regKey, a_keyPath, a_keyName, "0");
-
-            returnValue = Convert.ToUInt32(tempVal);
-
-            return returnValue;
+            return Convert.ToUInt32(getString(regKey, a_keyPath, a_keyName, "0"));
         }
 
         public static ulong getDWORD(string regKey, string a_keyPath, string a_keyName)
         {
-            ulong returnValue;
-
-            string tempVal = getString(regKey, a_keyPath, a_keyName, "0");
-
-            returnValue = Convert.ToUInt32(tempVal);
-
-            return returnValue;
+            return Convert.ToUInt32(getString(regKey, a_keyPath, a_keyName, "0"));
         }
 
 

@@ -35,13 +35,10 @@ namespace PelnoVo
             bool escaped=false;
             bool addChar = true;
 
-            res = ""; 
             int size = template.Length;
-            value = "";
             for (int i = 0; i < size; i++)
             {
-                char a = template[i];
-                value = a.ToString();
+                value = template[i].ToString();
                 switch (template[i])
                 {
                     case '$':
@@ -149,10 +146,9 @@ namespace PelnoVo
         {
             /* parse hours:minutes:seconds:frames string and produce a timecode in seconds */
             string [] varray;
-            string tc = stc;
             double res;
             
-            varray = tc.Split(':');
+            varray = stc.Split(':');
 
             res = 0;
             if (varray.Length < 4) // corruption tolerant: if invalid time is returned return 0
@@ -362,7 +358,7 @@ namespace PelnoVo
             if ((((pc < pa) && (pa > 0) && (pc > 0)) || (pa == 0)) && (pc > 0))
             {
                 attribute = line_buffer.Substring(0, (pc - 1));
-                value = line_buffer.Substring((pc + 1 - 1),(line_buffer.Length - pc));
+                value = line_buffer.Substring(pc,(line_buffer.Length - pc));
                 if (value != "" && ((value.Substring(0, 1) == "\"") || (value.Substring(0, 1) == "'")))
                 {
                     pa = 0;
@@ -382,7 +378,7 @@ namespace PelnoVo
                     }
                     else
                     {
-                        stage = value.Substring((pa + 1 - 1), (value.Length - pa));
+                        stage = value.Substring(pa, (value.Length - pa));
                         if (pa == 1)
                         {
                             value = "";
@@ -424,7 +420,7 @@ namespace PelnoVo
                     }
                     else
                     {
-                        stage = value.Substring((pa + 1 - 1), (value.Length - pa));
+                        stage = value.Substring(pa, (value.Length - pa));
                         value = value.Substring(0, (pa - 1));
                         while (stage != "" && ((stage.Substring(0, 1) == " ") || (stage.Substring(0, 1) == "\t")))
                         {
@@ -448,7 +444,7 @@ namespace PelnoVo
                 if (pa > 0)
                 {
                     value = line_buffer.Substring(0, (pa - 1));
-                    stage = line_buffer.Substring((pa + 1 - 1),(line_buffer.Length - pa));
+                    stage = line_buffer.Substring(pa,(line_buffer.Length - pa));
                     while (stage != "" && ((stage.Substring(0, 1) == " ") || (stage.Substring(0, 1) == "\t")))
                     {
                         if (stage.Length > 1)
