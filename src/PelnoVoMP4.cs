@@ -460,6 +460,8 @@ namespace PelnoVo
             if ((m_hSdk != 0) && (m_encoderHandle != 0))
             {
                 mp4api_encoder_close (m_encoderHandle);
+                if (m_clipEncoderHandle == m_encoderHandle)
+                    m_clipEncoderHandle = 0;    // the clip SDK's clips ran on the handle just closed
                 m_encoderHandle = 0;
                 ib_isFileRecording = false;
                 m_status = "CLOSED";
@@ -706,10 +708,27 @@ namespace PelnoVo
                     q_tmpFilename = PelnoVoTools.dirname(a_filename)+"\\.tmp.bmp";
                 }
                 catch {}
-                mp4api_image_SaveStill(m_encoderHandle, q_tmpFilename);
+                if (mp4api_image_SaveStill(m_encoderHandle, q_tmpFilename) != 1)
+                {
+                    m_errMessage    = "Still Failed";
+                    m_errCode       = 5;
+                    return false;
+                }
                 q_fullsize = Image.FromFile(q_tmpFilename);
-                q_fullsize.Save(a_filename, ImageFormat.Jpeg);
-                q_fullsize.Dispose();
+                try
+                {
+                    q_fullsize.Save(a_filename, ImageFormat.Jpeg);
+                }
+                catch (Exception)
+                {
+                    m_errMessage    = "Still Failed";
+                    m_errCode       = 5;
+                    return false;
+                }
+                finally
+                {
+                    q_fullsize.Dispose();
+                }
                 q_fullsize = null;
                 m_stillName = a_filename;
                 m_stillNumber++;

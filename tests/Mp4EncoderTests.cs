@@ -126,6 +126,18 @@ namespace PelnoVo.Tests
             Assert.Equal(1, m_encoder.stillNumber);
         }
 
+        [Fact]
+        public void StillSaveThatCannotWriteReturnsFalse()
+        {
+            Assert.True(m_encoder.Open());
+            Assert.False(m_encoder.StillSave(Path.Combine(m_dir, "ungrabbed.jpg")));
+            Assert.Equal(5, m_encoder.getErrorCode());
+
+            File.WriteAllText(Path.Combine(m_dir, "file"), "");
+            Assert.False(m_encoder.Still(Path.Combine(m_dir, "file", "still.jpg")));
+            Assert.Equal(5, m_encoder.getErrorCode());
+        }
+
         [Theory]
         [InlineData(1)]
         [InlineData(0)]
@@ -147,6 +159,18 @@ namespace PelnoVo.Tests
             Assert.True(m_encoder.ClipStop());
             Assert.True(m_encoder.ClipClose());
             Assert.False(m_encoder.isClipOpen());
+        }
+
+        [Fact]
+        public void CloseEndsTheClipThatSharesTheEncoder()
+        {
+            m_encoder.SetProperty("useClipSDK", 1);
+            Assert.True(m_encoder.Open());
+            Assert.True(m_encoder.ClipOpen());
+            m_encoder.Close();
+            Assert.False(m_encoder.isClipOpen());
+            Assert.False(m_encoder.ClipRecord());
+            Assert.Equal(256, m_encoder.getErrorCode());
         }
 
         [Fact]
