@@ -297,6 +297,7 @@ class PelnoVoDVR
 			}
 			catch
 			{
+				UDPClient.Close();
 				return "";
 			}
 
@@ -811,6 +812,7 @@ class PelnoVoDVR
 			sResponse = SendMediaNET( "set loadRegBackup" );
 			// Note: We do not need to do this, it is implied by stopping the loopback
 			sResponse = SendMediaNET( "preview 0" );
+			mnapi_udp_close( m_encoderHandle );
 			m_encoderHandle = 0;
 			ib_isFileRecording = false;
 			m_errMessage = "OK";

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
 using PelnoVo;
 using Xunit;
 
@@ -36,9 +37,23 @@ namespace PelnoVo.Tests
             base.Dispose();
         }
 
+        [DllImport("mnetsdk.dll")]
+        static extern int mnapi_udp_openEx(string a_hostName, int a_portNo);
+        [DllImport("mnetsdk.dll")]
+        static extern int mnapi_udp_close(int a_handle);
+
+        // the UDP handle the MediaNET SDK gives out next
+        static int NextUdpHandle()
+        {
+            int handle = mnapi_udp_openEx("127.0.0.1", 1);
+            mnapi_udp_close(handle);
+            return handle;
+        }
+
         [Fact]
         public void OpenReadsTheMediaTypeAndSignalsBackByUdp()
         {
+            int handle = NextUdpHandle();
             OpenOnStandIn("avi");
             Assert.True(m_encoder.isOpen());
             Assert.Equal("avi", m_encoder.getMediaType());
@@ -52,16 +67,19 @@ namespace PelnoVo.Tests
             m_encoder.Close();
             Assert.False(m_encoder.isOpen());
             Assert.Contains("set loadRegBackup", m_dvr.Commands);
+            Assert.Equal(handle, NextUdpHandle());
         }
 
         [Fact]
         public void OpenWithNothingAnsweringIsOffLine()
         {
             m_encoder.SetProperty("cmdport", DvrStandIn.FreePort());
+            int descriptors = Directory.GetFileSystemEntries("/proc/self/fd").Length;
             Assert.False(m_encoder.Open());
             Assert.Equal(3, m_encoder.getErrorCode());
             Assert.Equal("Encoder OffLine", m_encoder.getErrorMessage());
             Assert.False(m_encoder.isOpen());
+            Assert.Equal(descriptors, Directory.GetFileSystemEntries("/proc/self/fd").Length);
         }
 
         [Fact]
