@@ -198,6 +198,8 @@ namespace PelnoVo
 				}
 
 				ix_sdk.SetCallback ((int)iw_OverlayManager.Handle, il_msgID);
+				iw_OverlayManager.Shutdown (false);
+				ix_sdk.Shutdown ();
 				return false;
 			}
 			return false;
@@ -1582,6 +1584,12 @@ namespace PelnoVo
 							ix_sdk.WriteLine (m_last_labelX, m_last_labelY,"".PadRight (m_last_labelLen, ' '),false); 
 							m_last_labelLen = 0;
 							m_lastLabel = "";
+						} else
+						if (m_last_labelLen > m_label.Length) // shorter label at the same place
+						{
+							ix_sdk.WriteLine (m_last_labelX, m_last_labelY,"".PadRight (m_last_labelLen, ' '),false); 
+							m_last_labelLen = 0;
+							m_lastLabel = "";
 						}
 					}
 				
@@ -1857,7 +1865,9 @@ namespace PelnoVo
 						if (il_refreshTic <= 0)
 						{
 							il_refreshTic = il_refreshInterval;
+							int autoClearTicRemaining = ii_autoClearTicRemaining; // a redraw, the event keeps its timeout
 							this.refresh ();
+							ii_autoClearTicRemaining = autoClearTicRemaining;
 						}
 					}
 					cf_overlayUpdate ();

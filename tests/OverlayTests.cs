@@ -262,8 +262,39 @@ namespace PelnoVo.Tests
             Assert.StartsWith("DIVE 7 ", Screen.Of(6)[1]);
             display.refresh("LABEL", "DIVE 8");
             Assert.True(Screen.PumpUntil(() => Screen.Of(6)[1].StartsWith("DIVE 8 ", StringComparison.Ordinal), 2));
+            display.labelText = "DIVE";
+            Assert.True(Screen.PumpUntil(() => Screen.Of(6)[1] == "DIVE".PadRight(30), 2));
             Assert.True(Screen.PumpUntil(() => Screen.Of(6)[3].Trim() == "", 5));
             Assert.Equal("", display.eventText);
+            display.overlayEnable = false;
+        }
+
+        [Fact]
+        public void TheAutomaticRefreshLetsAnEventClearOnTime()
+        {
+            overlay display = Enabled(8);
+            display.autoclearEnable = true;
+            display.autoclearTimeOut = 7;
+            display.showEvent("ALARM", "");
+            Assert.True(Screen.PumpUntil(() => display.eventText == "", 8));
+            display.overlayEnable = false;
+        }
+
+        [Fact]
+        public void AFailedOpenLeavesNoManagerTicking()
+        {
+            overlay display = Screen.OnDevice(9, 30, 8);
+            display.overlayDevice = "LPT1:";
+            display.overlayEnable = true;
+            Assert.False(display.isOverlayOpen());
+            display.overlayDevice = "COM9:";
+            display.overlayEnable = true;
+            display.autoclearEnable = true;
+            display.autoclearTimeOut = 4;
+            display.showEvent("ALARM", "");
+            Stopwatch watch = Stopwatch.StartNew();
+            Assert.True(Screen.PumpUntil(() => display.eventText == "", 5));
+            Assert.InRange(watch.Elapsed.TotalSeconds, 2.2, 5);
             display.overlayEnable = false;
         }
     }
