@@ -8,10 +8,20 @@ namespace PelnoVo
     {
         public static bool ping(string a_ipAddress)
         {
-            Ping l_ping = new Ping();
-            PingReply l_result = l_ping.Send(a_ipAddress, 100);
-            if (l_result.Status != IPStatus.Success)
-                return false;
+            using (Ping l_ping = new Ping())
+            {
+                PingReply l_result;
+                try
+                {
+                    l_result = l_ping.Send(a_ipAddress, 100);
+                }
+                catch   // a name that can't be resolved or reached
+                {
+                    return false;
+                }
+                if (l_result.Status != IPStatus.Success)
+                    return false;
+            }
             return true;
         }
     }

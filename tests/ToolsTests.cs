@@ -17,7 +17,8 @@ namespace PelnoVo.Tests
             PelnoVoPropertyBag bag = new PelnoVoPropertyBag();
             bag.add("Diver", "Smith");
             bag.add("site", "A1");
-            Assert.Equal("Smith at A1, costs $5, C:\\rec\\A1\\", PelnoVoTools.parseTemplate("${diver} at ${SITE}${unknown}, costs $5, C:\\rec\\${site}\\", bag));
+            Assert.Equal("Smith at A1, costs $5, C:\\rec\\", PelnoVoTools.parseTemplate("${diver} at ${SITE}${unknown}, costs $5, C:\\rec\\", bag));
+            Assert.Equal("${site} is A1", PelnoVoTools.parseTemplate("\\${site} is ${site}", bag));
         }
 
         [Fact]
@@ -121,13 +122,13 @@ namespace PelnoVo.Tests
         {
             PelnoVoPropertyBag bag = new PelnoVoPropertyBag(2);
             Assert.True(bag.add("depth", "10"));
-            Assert.True(bag.add("depth", "12"));
+            Assert.True(bag.add("Depth", "12"));
             Assert.True(bag.add("live", "true"));
             Assert.False(bag.add("third", "x"));
             Assert.Equal(2, bag.size);
             Assert.Equal(12, bag.query("DEPTH", 0));
 
-            Assert.True(bag.remove("depth"));
+            Assert.True(bag.remove("DEPTH"));
             Assert.Equal(1, bag.size);
             Assert.Equal(-1, bag.query("depth", -1));
             Assert.True(bag.query("Live", false));
@@ -170,6 +171,20 @@ namespace PelnoVo.Tests
             Assert.True(PelnoVoRegistry.setLong("HKCU", c_key, "depth", 42));
             Assert.Equal(42, PelnoVoRegistry.getLong("HKCU", c_key, "depth", 0));
             Assert.Equal(42UL, PelnoVoRegistry.getDWORD(PelnoVoRegistry.PELNOVO_REGKEY.HKCU, c_key, "depth"));
+            Assert.True(PelnoVoRegistry.setLong("HKCU", c_key, "size", 5000000000L));
+            Assert.Equal(5000000000L, PelnoVoRegistry.getLong("HKCU", c_key, "size", 0));
+        }
+
+        [Fact]
+        public void DwordValuesReadAsFlagsAndUnsigned()
+        {
+            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(c_key))
+            {
+                key.SetValue("live", 1, RegistryValueKind.DWord);
+                key.SetValue("mask", unchecked((int)0xFFFFFFF0), RegistryValueKind.DWord);
+            }
+            Assert.True(PelnoVoRegistry.getBool("HKCU", c_key, "live", false));
+            Assert.Equal(0xFFFFFFF0UL, PelnoVoRegistry.getDWORD("HKCU", c_key, "mask"));
         }
 
         [Fact]
@@ -202,6 +217,7 @@ namespace PelnoVo.Tests
         public void LoopbackAnswersThePing()
         {
             Assert.True(PelnoVoLanProbe.ping("127.0.0.1"));
+            Assert.False(PelnoVoLanProbe.ping("no-such-host.invalid"));
         }
     }
 }

@@ -85,13 +85,13 @@ namespace PelnoVo
         public static Boolean getBool(string a_regKey, string a_keyPath, string a_keyName, Boolean a_default)
         {
             string s = getString(a_regKey, a_keyPath, a_keyName, a_default.ToString());
-            return Convert.ToBoolean(s);
+            return int.TryParse(s, out int n) ? n != 0 : Convert.ToBoolean(s);    // a DWORD flag reads as 1 or 0
         }
 
-        public static int getLong(string a_regKey, string a_keyPath, string a_keyName, long a_default)
+        public static long getLong(string a_regKey, string a_keyPath, string a_keyName, long a_default)
         {
             string s = getString(a_regKey, a_keyPath, a_keyName, a_default.ToString());
-            return Convert.ToInt32(s);
+            return Convert.ToInt64(s);
         }
 
         //PRIVATE method for getString - allows Reg Keys to be passed by HKEY_ type
@@ -212,22 +212,22 @@ namespace PelnoVo
         // string overload allows you to pass a string
         public static ulong getDWORD(PELNOVO_REGKEY regKey, string a_keyPath, string a_keyName, long a_default)
         {
-            return Convert.ToUInt32(getString(regKey, a_keyPath, a_keyName, a_default.ToString()));
+            return (uint)Convert.ToInt64(getString(regKey, a_keyPath, a_keyName, a_default.ToString()));
         }
 
         public static ulong getDWORD(string regKey, string a_keyPath, string a_keyName, long a_default)
         {
-            return Convert.ToUInt32(getString(regKey, a_keyPath, a_keyName, a_default.ToString()));
+            return (uint)Convert.ToInt64(getString(regKey, a_keyPath, a_keyName, a_default.ToString()));
         }
 
         public static ulong getDWORD(PELNOVO_REGKEY regKey, string a_keyPath, string a_keyName)
         {
-            return Convert.ToUInt32(getString(regKey, a_keyPath, a_keyName, "0"));
+            return (uint)Convert.ToInt64(getString(regKey, a_keyPath, a_keyName, "0"));
         }
 
         public static ulong getDWORD(string regKey, string a_keyPath, string a_keyName)
         {
-            return Convert.ToUInt32(getString(regKey, a_keyPath, a_keyName, "0"));
+            return (uint)Convert.ToInt64(getString(regKey, a_keyPath, a_keyName, "0"));
         }
 
 

@@ -30,7 +30,7 @@ namespace PelnoVo
         {
             for (int i = 0; i < m_nProperties; i++)
             {
-                if (a_property == m_property[i])
+                if (string.Compare(a_property, m_property[i], true) == 0)
                 {
                     m_value[i] = a_value;
                     return true;
@@ -56,7 +56,7 @@ namespace PelnoVo
             {
                 for (i = 0; i < m_nProperties; i++)
                 {
-                    if (a_property == m_property[i])
+                    if (string.Compare(a_property, m_property[i], true) == 0)
                     {
                         if (i + 1 == m_nProperties)
                         {

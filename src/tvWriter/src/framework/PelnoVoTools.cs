@@ -65,8 +65,8 @@ namespace PelnoVo
                         }
                         break;
                     case '\\':
-                        escaped = false;
-                        addChar = true;
+                        escaped = i + 1 < size && template[i + 1] == '$'; // a back-slash escapes a following dollar
+                        addChar = !escaped;
                         break;
                     default:
                         if ( escaped )
