@@ -1579,13 +1579,7 @@ namespace PelnoVo
 							m_last_labelLen = 0;
 							m_lastLabel = "";
 						} else
-						if (m_last_labelX != justifiedX) 
-						{
-							ix_sdk.WriteLine (m_last_labelX, m_last_labelY,"".PadRight (m_last_labelLen, ' '),false); 
-							m_last_labelLen = 0;
-							m_lastLabel = "";
-						} else
-						if (m_last_labelLen > m_label.Length) // shorter label at the same place
+						if (m_last_labelX != justifiedX || m_last_labelLen > m_label.Length) // moved, or shorter at the same place
 						{
 							ix_sdk.WriteLine (m_last_labelX, m_last_labelY,"".PadRight (m_last_labelLen, ' '),false); 
 							m_last_labelLen = 0;
