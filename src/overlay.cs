@@ -1859,9 +1859,9 @@ namespace PelnoVo
 						if (il_refreshTic <= 0)
 						{
 							il_refreshTic = il_refreshInterval;
-							int autoClearTicRemaining = ii_autoClearTicRemaining; // a redraw, the event keeps its timeout
-							this.refresh ();
-							ii_autoClearTicRemaining = autoClearTicRemaining;
+							m_lastLabel=""; // a redraw: the event keeps its timeout, the lengths stay to blank a clear on this tic
+							m_lastComment="";
+							m_lastEvent="";
 						}
 					}
 					cf_overlayUpdate ();

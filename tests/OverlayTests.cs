@@ -273,10 +273,12 @@ namespace PelnoVo.Tests
         public void TheAutomaticRefreshLetsAnEventClearOnTime()
         {
             overlay display = Enabled(8);
+            display.commentY = 1;
             display.autoclearEnable = true;
-            display.autoclearTimeOut = 7;
-            display.showEvent("ALARM", "");
-            Assert.True(Screen.PumpUntil(() => display.eventText == "", 8));
+            display.autoclearTimeOut = 6; // showEvent counts one, the clear falls on tic 5, the first automatic refresh
+            display.showEvent("ALARM", "north");
+            Assert.True(Screen.PumpUntil(() => display.eventText == "", 7));
+            Assert.All(Screen.Of(8).Take(2), line => Assert.Equal(new string(' ', 30), line));
             display.overlayEnable = false;
         }
 
